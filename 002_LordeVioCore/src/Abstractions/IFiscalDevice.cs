@@ -1,0 +1,20 @@
+using LordeVio.Core.Domain;
+
+namespace LordeVio.Core.Abstractions;
+
+/// <summary>
+/// Fiscal device contract: open a sale, add lines and payments, then finalize or void.
+/// </summary>
+public interface IFiscalDevice
+{
+    string DisplayName { get; }
+    bool RequiresConnection { get; }
+    Task<FiscalSessionHandle> OpenSaleAsync(FiscalSaleContext context, CancellationToken ct);
+    Task AddLineAsync(FiscalSessionHandle session, FiscalLine line, CancellationToken ct);
+    Task ApplyPaymentAsync(FiscalSessionHandle session, FiscalPayment payment, CancellationToken ct);
+    Task<FiscalFinalizeResult> FinalizeAsync(FiscalSessionHandle session, CancellationToken ct);
+    /// <summary>
+    /// Cancels an open fiscal session that was not finalized.
+    /// </summary>
+    Task VoidAsync(FiscalSessionHandle session, CancellationToken ct);
+}
