@@ -1,4 +1,5 @@
 using LordeVio.Core.Abstractions;
+using LordeVio.Core.Printing;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;

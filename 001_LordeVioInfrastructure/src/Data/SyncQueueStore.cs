@@ -97,10 +97,10 @@ SELECT last_insert_rowid();";
         IdempotencyKey = r.idempotency_key,
         Status = r.status switch
         {
-            "PENDING" => SyncStatus.PENDING,
-            "SYNCING" => SyncStatus.SYNCING,
-            "SYNCED" => SyncStatus.SYNCED,
-            _ => SyncStatus.FAILED
+            "PENDING" => SyncStatus.Pending,
+            "SYNCING" => SyncStatus.Syncing,
+            "SYNCED" => SyncStatus.Synced,
+            _ => SyncStatus.Failed
         },
         AttemptCount = r.attempt_count,
         LastAttemptAtUtc = r.last_attempt_at is null ? null : DateTime.Parse(r.last_attempt_at),

@@ -1,5 +1,4 @@
 using System.Data;
-using LordeVio.Core.Services;
 using Dapper;
 using Microsoft.Data.Sqlite;
 

@@ -221,7 +221,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
     public static decimal ToNetPrice(decimal salePrice, decimal vatRate, bool priceIncludesVat) =>
         priceIncludesVat ? Math.Round(salePrice / (1m + vatRate / 100m), 6, MidpointRounding.AwayFromZero) : salePrice;
 
-    public Task<IReadOnlyList<KernelProductDto>> GetItemsAsync(string search, CancellationToken ct) => Task.Run<IReadOnlyList<KernelProductDto>>(() =>
+    public Task<IReadOnlyList<KernelProductDto>> GetItemsAsync(string? search, CancellationToken ct) => Task.Run<IReadOnlyList<KernelProductDto>>(() =>
     {
         var weighedCodes = new HashSet<string>(_settingsStore.Load().WeighedUnitCodes, StringComparer.OrdinalIgnoreCase);
 
@@ -369,7 +369,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
                         var label = string.IsNullOrWhiteSpace(i.Label) ? i.ProductName : i.Label!;
                         return new QuickScreenButtonDto(
                             i.ProductId.ToString(CultureInfo.InvariantCulture), i.ProductName,
-                            Short: null, Label: label, Color: i.Color ?? "", RenderMode: renderMode, ImageSrc: src);
+                            ImageUrl: null, Label: label, Color: i.Color ?? "", Display: renderMode, Image: src);
                     })])).ToList();
         }
 
@@ -405,8 +405,8 @@ public sealed class SharedDbKernelClient : IKernelApiClient
                 {
                     var src = images.GetValueOrDefault(r.Id);
                     return new QuickScreenButtonDto(
-                        r.Id.ToString(CultureInfo.InvariantCulture), r.Name, Short: null, Label: r.Name,
-                        Color: "", RenderMode: src is null ? null : "imageText", ImageSrc: src);
+                        r.Id.ToString(CultureInfo.InvariantCulture), r.Name, ImageUrl: null, Label: r.Name,
+                        Color: "", Display: src is null ? null : "imageText", Image: src);
                 })])).ToList();
     }, ct);
 

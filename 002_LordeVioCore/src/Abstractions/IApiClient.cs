@@ -6,9 +6,9 @@ namespace LordeVio.Core.Abstractions;
 /// </summary>
 public sealed record FiscalFinalizeResult(
     bool Success,
-    string? FiscalReceiptNo,
-    string RawResponseJson,
-    string? ErrorMessage,
+    string? FiscalReceiptNo = null,
+    string? RawResponseJson = null,
+    string? ErrorMessage = null,
     bool IsOutcomeUnknown = false);
 
 public sealed record DeviceLoginResult(string Token, string DeviceName);

@@ -20,7 +20,7 @@ public interface IKernelApiClient
 
     Task<SalePolicyDto> GetSalePolicyAsync(CancellationToken ct);
 
-    Task<PosTerminalConfigDto> GetMyTerminalAsync(CancellationToken ct);
+    Task<PosTerminalConfigDto?> GetMyTerminalAsync(CancellationToken ct);
 
     /// <summary>
     /// Partners the terminal may sell to; search narrows the list and may be null.

@@ -1,3 +1,5 @@
+using LordeVio.Core.Printing;
+
 namespace LordeVio.Core.Abstractions;
 
 /// <summary>

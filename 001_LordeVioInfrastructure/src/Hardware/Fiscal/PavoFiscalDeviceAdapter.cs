@@ -186,9 +186,9 @@ public sealed class PavoFiscalDeviceAdapter : IFiscalDevice
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            // Only the timeout path sets AllowRecoveryAbort, because the sale may still have
+            // Only the timeout path sets IsOutcomeUnknown, because the sale may still have
             // completed on the device.
-            return new FiscalFinalizeResult(false, null, null, "Pavo cihazından zamanında cevap gelmedi.", AllowRecoveryAbort: true);
+            return new FiscalFinalizeResult(false, null, null, "Pavo cihazından zamanında cevap gelmedi.", IsOutcomeUnknown: true);
         }
         catch (Exception ex)
         {

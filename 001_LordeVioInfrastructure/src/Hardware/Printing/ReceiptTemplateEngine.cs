@@ -1,5 +1,6 @@
 using System.Text;
 using LordeVio.Core.Abstractions;
+using LordeVio.Core.Printing;
 
 namespace LordeVio.Infrastructure.Hardware.Printing;
 
