@@ -353,8 +353,8 @@ public sealed class SharedDbKernelClient : IKernelApiClient
                     "FROM PosQuickItems i\n" +
                     "JOIN PosQuickGroups g ON g.Id=i.GroupId\n" +
                     "JOIN Products p ON p.Id=i.ProductId AND p.IsActive=1\n" +
-                    "WHERE {layoutFilter}\n" +
-                    "ORDER BY g.SortOrder, g.Id, i.SortOrder, i.Id".Replace("{layoutFilter}", "(@layoutId IS NULL OR g.LayoutId=@layoutId)"),
+                    "WHERE (@layoutId IS NULL OR g.LayoutId=@layoutId)\n" +
+                    "ORDER BY g.SortOrder, g.Id, i.SortOrder, i.Id",
                     new { layoutId }).ToList();
             return items.GroupBy(i => i.GroupName)
                 .Select(g => new QuickScreenGroupDto(g.Key,

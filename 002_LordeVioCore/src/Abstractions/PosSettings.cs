@@ -25,8 +25,8 @@ public sealed class PosSettings
 
     public string? DefaultWarehouseName { get; set; }
 
-    /// <summary>Ölçümlü olarak işaretlenecek birim kodları (ör. KG, GR, LT).</summary>
-    public List<string> WeighedUnitCodes { get; set; } = new() { "KG", "GR", "LT", "G" };
+    /// <summary>Ölçümlü olarak işaretlenecek birim kodları (UBL: KGM, GRM, LTR).</summary>
+    public List<string> WeighedUnitCodes { get; set; } = new() { "KGM", "GRM", "LTR" };
 
     /// <summary>
     /// Used only when FiscalMode is Pavo; the empty defaults mean no fiscal device is configured.
