@@ -67,7 +67,7 @@ public sealed class CachedTerminalConfigStore
             });
     }
 
-    public async Task<CachedTerminalConfig?> GetAsync(CancellationToken ct)
+    public async Task<CachedTerminalConfig?> GetAsync(CancellationToken ct = default)
     {
         using var connection = _database.OpenConnection();
         // A value tuple is never null, so with no row every field comes back default; Name being

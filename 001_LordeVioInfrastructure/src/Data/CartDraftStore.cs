@@ -19,7 +19,7 @@ public sealed class CartDraftStore
     /// Keeps one draft per device id; saving again replaces the previous draft for that device, and
     /// the lines are stored as JSON.
     /// </summary>
-    public async Task SaveAsync(string deviceId, Cart cart, decimal cartDiscountRate, CancellationToken ct)
+    public async Task SaveAsync(string deviceId, Cart cart, decimal cartDiscountRate, CancellationToken ct = default)
     {
         var json = JsonSerializer.Serialize(cart.Lines);
         using var connection = _database.OpenConnection();
@@ -35,7 +35,7 @@ public sealed class CartDraftStore
             new { DeviceId = deviceId, CartJson = json, CartDiscountRate = cartDiscountRate, UpdatedAt = DateTime.UtcNow.ToString("O") });
     }
 
-    public async Task<CartDraft?> LoadAsync(string deviceId, CancellationToken ct)
+    public async Task<CartDraft?> LoadAsync(string deviceId, CancellationToken ct = default)
     {
         using var connection = _database.OpenConnection();
         // Nullable tuple so a missing row reads as null instead of a default tuple.
@@ -61,7 +61,7 @@ public sealed class CartDraftStore
     /// <summary>
     /// Removes the device's draft; no row is not an error.
     /// </summary>
-    public async Task ClearAsync(string deviceId, CancellationToken ct)
+    public async Task ClearAsync(string deviceId, CancellationToken ct = default)
     {
         using var connection = _database.OpenConnection();
         await connection.ExecuteAsync(

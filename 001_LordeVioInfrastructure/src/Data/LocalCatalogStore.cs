@@ -93,7 +93,7 @@ public sealed class LocalCatalogStore : ILocalCatalogStore
     /// Exact barcode match first; only when none exists is the code read as a weight-embedded scale
     /// label, whose match also carries the weight in kg.
     /// </summary>
-    public async Task<BarcodeMatch?> FindByBarcodeAsync(string barcode, CancellationToken ct)
+    public async Task<BarcodeMatch?> FindByBarcodeAsync(string barcode, CancellationToken ct = default)
     {
         using var connection = _database.OpenConnection();
 
@@ -131,7 +131,7 @@ public sealed class LocalCatalogStore : ILocalCatalogStore
         return new BarcodeMatch(fullBase, parsed.QuantityKg);
     }
 
-    public async Task<Product?> FindByIdAsync(string productId, CancellationToken ct)
+    public async Task<Product?> FindByIdAsync(string productId, CancellationToken ct = default)
     {
         using var connection = _database.OpenConnection();
         var product = await connection.QuerySingleOrDefaultAsync<ProductRow>(
@@ -143,7 +143,7 @@ public sealed class LocalCatalogStore : ILocalCatalogStore
     /// <summary>
     /// Returns the weighed flag for every product, inactive ones included, keyed by product id.
     /// </summary>
-    public async Task<IReadOnlyDictionary<string, bool>> GetIsWeighedByIdAsync(CancellationToken ct)
+    public async Task<IReadOnlyDictionary<string, bool>> GetIsWeighedByIdAsync(CancellationToken ct = default)
     {
         using var connection = _database.OpenConnection();
         var rows = await connection.QueryAsync<(string ProductId, int IsWeighed)>(
@@ -155,7 +155,7 @@ public sealed class LocalCatalogStore : ILocalCatalogStore
     /// Only active products are returned, sorted by the original name; the text goes through the
     /// same normalization used on insert.
     /// </summary>
-    public async Task<IReadOnlyList<Product>> SearchByNameAsync(string text, int limit, CancellationToken ct)
+    public async Task<IReadOnlyList<Product>> SearchByNameAsync(string text, int limit, CancellationToken ct = default)
     {
         using var connection = _database.OpenConnection();
         var normalized = TurkishNormalize.Normalize(text);

@@ -9,7 +9,7 @@ public sealed class ReceiptSequenceStore
     private readonly PosDatabase _database;
     public ReceiptSequenceStore(PosDatabase database) { _database = database; }
 
-    public async Task<long> NextAsync(int year, CancellationToken ct)
+    public async Task<long> NextAsync(int year, CancellationToken ct = default)
     {
         using var conn = _database.OpenConnection();
         // The upsert starts a year at 1 and adds 1 on each later call, so the row always exists

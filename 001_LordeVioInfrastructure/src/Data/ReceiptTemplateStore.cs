@@ -13,7 +13,7 @@ public sealed class ReceiptTemplateStore : IReceiptTemplateStore
     private readonly PosDatabase _database;
     public ReceiptTemplateStore(PosDatabase database) { _database = database; }
 
-    public async Task<ReceiptTemplate?> GetActiveAsync(string name, CancellationToken ct)
+    public async Task<ReceiptTemplate?> GetActiveAsync(string name, CancellationToken ct = default)
     {
         using var conn = _database.OpenConnection();
         // The name argument is not used; this returns the active template with the lowest id, or

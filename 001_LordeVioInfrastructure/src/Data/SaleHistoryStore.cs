@@ -19,7 +19,7 @@ public sealed class SaleHistoryStore
     /// CreatedAt is saved as UTC round-trip text so that string comparison in day queries matches
     /// time order.
     /// </summary>
-    public async Task AddAsync(string deviceId, SaleHistoryEntry entry, CancellationToken ct)
+    public async Task AddAsync(string deviceId, SaleHistoryEntry entry, CancellationToken ct = default)
     {
         using var conn = _db.OpenConnection();
         await conn.ExecuteAsync("""
@@ -47,7 +47,7 @@ public sealed class SaleHistoryStore
             });
     }
 
-    public async Task<List<SaleHistoryEntry>> GetByDayAsync(string deviceId, DateTime localDay, CancellationToken ct)
+    public async Task<List<SaleHistoryEntry>> GetByDayAsync(string deviceId, DateTime localDay, CancellationToken ct = default)
     {
         // The local midnight bounds become UTC strings, so a local day can span two UTC dates; the
         // range is half-open, [from, to).

@@ -19,7 +19,7 @@ public sealed class ShiftStore
     /// If more than one OPEN row exists for the device, the newest by id wins; null means no shift
     /// is open.
     /// </summary>
-    public async Task<OpenShiftInfo?> GetOpenShiftAsync(string deviceId, CancellationToken ct)
+    public async Task<OpenShiftInfo?> GetOpenShiftAsync(string deviceId, CancellationToken ct = default)
     {
         using var conn = _db.OpenConnection();
         return await conn.QuerySingleOrDefaultAsync<OpenShiftInfo>(
@@ -49,7 +49,7 @@ public sealed class ShiftStore
         return id;
     }
 
-    public async Task AddCashMovementAsync(long shiftId, CashMovementType type, decimal amount, string? note, long? invoiceLocalRef, CancellationToken ct)
+    public async Task AddCashMovementAsync(long shiftId, CashMovementType type, decimal amount, string? note, long? invoiceLocalRef = null, CancellationToken ct = default)
     {
         using var conn = _db.OpenConnection();
         await conn.ExecuteAsync("""

@@ -16,7 +16,7 @@ public sealed class SyncQueueStore : ISyncQueue
     /// Returns the new row's id; the queued row always starts as PENDING with the creation time in
     /// round-trip "O" format.
     /// </summary>
-    public async Task<long> EnqueueAsync(string operationType, string method, string path, string payloadJson, string idempotencyKey, CancellationToken ct)
+    public async Task<long> EnqueueAsync(string operationType, string method, string path, string payloadJson, string idempotencyKey, CancellationToken ct = default)
     {
         using var connection = _database.OpenConnection();
         // last_insert_rowid() is per connection, so the SELECT must run on the same connection as

@@ -52,7 +52,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
     /// "Ağ Yok" modu — cihaz anahtarı Devices tablosunda aranır; bulunamazsa 401,
     /// cihaz pasifse 403 döner. Başarılı girişte cihazın makine bilgileri güncellenir.
     /// </summary>
-    public Task<DeviceLoginResult> DeviceLoginAsync(string deviceKey, CancellationToken ct) => Task.Run(() =>
+    public Task<DeviceLoginResult> DeviceLoginAsync(string deviceKey, CancellationToken ct = default) => Task.Run(() =>
     {
         // A non-blank ini key overrides the key passed in, so the typed key is ignored whenever
         // the ini supplies one.
@@ -162,7 +162,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
     /// <summary>"Ağ Yok" modu — yerelde çalışırken kasiyer listesi paylaşılan SQLite'tan
     /// (Cashiers) okunur. Rol terimleri Terminal istemcisinin beklediği biçime
     /// (<see cref="MapRole"/>) çevrilir.</summary>
-    public Task<IReadOnlyList<CashierDto>> GetCashiersAsync(string warehouseId, CancellationToken ct) => Task.Run<IReadOnlyList<CashierDto>>(() =>
+    public Task<IReadOnlyList<CashierDto>> GetCashiersAsync(string warehouseId, CancellationToken ct = default) => Task.Run<IReadOnlyList<CashierDto>>(() =>
     {
         using var cn = _db.Open();
         // An unparsable warehouse id leaves wh at 0, so only cashiers with no warehouse match.
@@ -185,7 +185,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
 
     /// <summary>"Ağ Yok" modu — PIN <c>PinHash</c> = SHA256(<c>PinSalt</c> ":" pin)
     /// olarak BelvoRo tarafından yazılıyor; burada okunup karşılaştırılıyor.</summary>
-    public Task<CashierAuthResult> VerifyCashierPinAsync(string cashierId, string pin, string warehouseId, CancellationToken ct)
+    public Task<CashierAuthResult> VerifyCashierPinAsync(string cashierId, string pin, string warehouseId, CancellationToken ct = default)
         => Task.Run(() =>
         {
             if (!long.TryParse(cashierId, out var id))
@@ -297,7 +297,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
             .ToDictionary(r => r.ProductId.ToString(CultureInfo.InvariantCulture), r => (decimal)r.Stok);
     }, ct);
 
-    public Task<WalkInPartnerDto> GetWalkInPartnerAsync(CancellationToken ct) => Task.Run(() =>
+    public Task<WalkInPartnerDto> GetWalkInPartnerAsync(CancellationToken ct = default) => Task.Run(() =>
     {
         using var cn = _db.Open();
         var (id, title) = WalkIn(cn);
@@ -322,7 +322,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
 
     /// <summary>PosQuickLayouts/PosQuickGroups/PosQuickItems ile tasarlanmış düğme düzeni; yoksa
     /// PosQuick işaretli ürünler, o da yoksa kategori başına en fazla 24 ürün.</summary>
-    public Task<IReadOnlyList<QuickScreenGroupDto>> GetQuickScreenLayoutAsync(string warehouseId, CancellationToken ct) => Task.Run<IReadOnlyList<QuickScreenGroupDto>>(() =>
+    public Task<IReadOnlyList<QuickScreenGroupDto>> GetQuickScreenLayoutAsync(string warehouseId, CancellationToken ct = default) => Task.Run<IReadOnlyList<QuickScreenGroupDto>>(() =>
     {
         using var cn = _db.Open();
 
@@ -450,7 +450,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
         "          FROM Documents d WHERE d.PartyId = p.Id), 0)\n" +
         "+ COALESCE((SELECT SUM(-c.Direction * c.Amount) FROM CashMoves c WHERE c.PartyId = p.Id), 0)";
 
-    public Task<IReadOnlyList<PosPartnerOptionDto>> GetTerminalPartnersAsync(string terminalId, string? search, CancellationToken ct)
+    public Task<IReadOnlyList<PosPartnerOptionDto>> GetTerminalPartnersAsync(string terminalId, string? search, CancellationToken ct = default)
         => Task.Run<IReadOnlyList<PosPartnerOptionDto>>(() =>
         {
             using var cn = _db.Open();
@@ -467,7 +467,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
                 .Select(p => new PosPartnerOptionDto(p.Id.ToString(CultureInfo.InvariantCulture), p.Title, p.Phone ?? "", p.Code ?? "", SharedDb.Round2((decimal)p.Balance)))];
         }, ct);
 
-    public Task<decimal> GetPartnerLiveBalanceAsync(string partnerId, CancellationToken ct) => Task.Run(() =>
+    public Task<decimal> GetPartnerLiveBalanceAsync(string partnerId, CancellationToken ct = default) => Task.Run(() =>
     {
         var id = ParseId(partnerId, "Cari");
         using var cn = _db.Open();
@@ -506,7 +506,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
         return idx < 0 ? "" : note[(idx + 3)..].Trim();
     }
 
-    public Task<CreditAccountDto> GetCreditSalesAsync(string partnerId, CancellationToken ct) => Task.Run(() =>
+    public Task<CreditAccountDto> GetCreditSalesAsync(string partnerId, CancellationToken ct = default) => Task.Run(() =>
     {
         var id = ParseId(partnerId, "Cari");
         using var cn = _db.Open();
@@ -533,7 +533,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
         return new CreditAccountDto(partnerId, title, dtos.Sum(d => d.Remaining), dtos);
     }, ct);
 
-    public Task<CreditCollectionResult> PostCreditCollectionAsync(CreditCollectionRequest request, CancellationToken ct) => Task.Run(() =>
+    public Task<CreditCollectionResult> PostCreditCollectionAsync(CreditCollectionRequest request, CancellationToken ct = default) => Task.Run(() =>
     {
         var id = ParseId(request.PartnerId, "Cari");
         if (request.Amount <= 0) throw new KernelApiException(422, "VALIDATION", "Tahsilat tutarı sıfırdan büyük olmalı.");

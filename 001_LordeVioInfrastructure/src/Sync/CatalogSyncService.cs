@@ -33,7 +33,7 @@ public sealed class CatalogSyncService
         _terminalConfigCache = terminalConfigCache;
     }
 
-    public async Task RefreshAsync(CancellationToken ct)
+    public async Task RefreshAsync(CancellationToken ct = default)
     {
         // Keeps locally set fields the server does not provide; the same instance is saved again
         // below.

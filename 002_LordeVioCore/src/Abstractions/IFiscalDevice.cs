@@ -9,10 +9,10 @@ public interface IFiscalDevice
 {
     string DisplayName { get; }
     bool RequiresConnection { get; }
-    Task<FiscalSessionHandle> OpenSaleAsync(FiscalSaleContext context, CancellationToken ct);
-    Task AddLineAsync(FiscalSessionHandle session, FiscalLine line, CancellationToken ct);
-    Task ApplyPaymentAsync(FiscalSessionHandle session, FiscalPayment payment, CancellationToken ct);
-    Task<FiscalFinalizeResult> FinalizeAsync(FiscalSessionHandle session, CancellationToken ct);
+    Task<FiscalSessionHandle> OpenSaleAsync(FiscalSaleContext context, CancellationToken ct = default);
+    Task AddLineAsync(FiscalSessionHandle session, FiscalLine line, CancellationToken ct = default);
+    Task ApplyPaymentAsync(FiscalSessionHandle session, FiscalPayment payment, CancellationToken ct = default);
+    Task<FiscalFinalizeResult> FinalizeAsync(FiscalSessionHandle session, CancellationToken ct = default);
     /// <summary>
     /// Cancels an open fiscal session that was not finalized.
     /// </summary>

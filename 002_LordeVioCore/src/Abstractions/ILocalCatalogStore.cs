@@ -11,10 +11,10 @@ public interface ILocalCatalogStore
     /// Replaces the whole catalogue rather than merging, so missing products disappear.
     /// </summary>
     Task ReplaceAllAsync(IReadOnlyList<Product> products, CancellationToken ct);
-    Task<BarcodeMatch?> FindByBarcodeAsync(string barcode, CancellationToken ct);
-    Task<Product?> FindByIdAsync(string productId, CancellationToken ct);
+    Task<BarcodeMatch?> FindByBarcodeAsync(string barcode, CancellationToken ct = default);
+    Task<Product?> FindByIdAsync(string productId, CancellationToken ct = default);
 
-    Task<IReadOnlyDictionary<string, bool>> GetIsWeighedByIdAsync(CancellationToken ct);
-    Task<IReadOnlyList<Product>> SearchByNameAsync(string text, int limit, CancellationToken ct);
+    Task<IReadOnlyDictionary<string, bool>> GetIsWeighedByIdAsync(CancellationToken ct = default);
+    Task<IReadOnlyList<Product>> SearchByNameAsync(string text, int limit, CancellationToken ct = default);
     Task<DateTime?> GetLastRefreshedUtcAsync(CancellationToken ct);
 }

@@ -5,7 +5,7 @@ namespace LordeVio.Core.Abstractions;
 /// </summary>
 public interface IReceiptPrinter
 {
-    Task PrintAsync(string renderedText, byte[] drawerCommand, string printerName, int copies, CancellationToken ct);
+    Task PrintAsync(string renderedText, byte[] drawerCommand, string printerName, int copies, CancellationToken ct = default);
 
-    Task<bool> OpenCashDrawerAsync(string printerName, byte[] drawerCommand, CancellationToken ct);
+    Task<bool> OpenCashDrawerAsync(string printerName, byte[] drawerCommand, CancellationToken ct = default);
 }

@@ -7,7 +7,7 @@ namespace LordeVio.Core.Abstractions;
 /// </summary>
 public interface IReceiptTemplateStore
 {
-    Task<ReceiptTemplate> GetActiveAsync(string name, CancellationToken ct);
+    Task<ReceiptTemplate> GetActiveAsync(string name, CancellationToken ct = default);
     Task<IReadOnlyList<ReceiptTemplate>> GetAllAsync(CancellationToken ct);
     Task SaveAsync(ReceiptTemplate template, CancellationToken ct);
 }

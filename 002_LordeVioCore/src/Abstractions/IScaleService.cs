@@ -16,6 +16,6 @@ public interface IScaleService
     event EventHandler<decimal?>? WeightChanged;
 
     void ApplySettings(ScaleSettings settings);
-    Task<bool> TryConnectAsync(CancellationToken ct);
+    Task<bool> TryConnectAsync(CancellationToken ct = default);
     void Disconnect();
 }

@@ -5,7 +5,7 @@ namespace LordeVio.Core.Abstractions;
 /// </summary>
 public interface ISyncQueue
 {
-    Task<long> EnqueueAsync(string operationType, string method, string path, string payloadJson, string idempotencyKey, CancellationToken ct);
+    Task<long> EnqueueAsync(string operationType, string method, string path, string payloadJson, string idempotencyKey, CancellationToken ct = default);
     Task<IReadOnlyList<SyncQueueItem>> GetPendingOrFailedAsync(CancellationToken ct);
     Task MarkSyncingAsync(long id, CancellationToken ct);
     Task MarkSyncedAsync(long id, string serverId, CancellationToken ct);

@@ -26,7 +26,7 @@ public sealed class PavoFiscalDeviceAdapter : IFiscalDevice
     public string DisplayName => "Pavo Pay";
     public bool RequiresConnection => true;
 
-    public Task<FiscalSessionHandle> OpenSaleAsync(FiscalSaleContext context, CancellationToken ct)
+    public Task<FiscalSessionHandle> OpenSaleAsync(FiscalSaleContext context, CancellationToken ct = default)
     {
         // Pending lines, payments and the order number live on the instance, so this adapter
         // handles one open sale at a time.
@@ -38,7 +38,7 @@ public sealed class PavoFiscalDeviceAdapter : IFiscalDevice
         return Task.FromResult(new FiscalSessionHandle(_orderNo));
     }
 
-    public Task AddLineAsync(FiscalSessionHandle session, FiscalLine line, CancellationToken ct)
+    public Task AddLineAsync(FiscalSessionHandle session, FiscalLine line, CancellationToken ct = default)
     {
         // KDV dahil birim fiyat ve indirimsiz brüt tutar (2 ondalık).
         var baseUnitPrice = Math.Round(line.UnitPrice * (1m + line.VatRate / 100m), 2, MidpointRounding.AwayFromZero);
@@ -70,13 +70,13 @@ public sealed class PavoFiscalDeviceAdapter : IFiscalDevice
         return Task.CompletedTask;
     }
 
-    public Task ApplyPaymentAsync(FiscalSessionHandle session, FiscalPayment payment, CancellationToken ct)
+    public Task ApplyPaymentAsync(FiscalSessionHandle session, FiscalPayment payment, CancellationToken ct = default)
     {
         _pendingPayments.Add(payment);
         return Task.CompletedTask;
     }
 
-    public async Task<FiscalFinalizeResult> FinalizeAsync(FiscalSessionHandle session, CancellationToken ct)
+    public async Task<FiscalFinalizeResult> FinalizeAsync(FiscalSessionHandle session, CancellationToken ct = default)
     {
         if (_pendingItems.Count == 0)
             return new FiscalFinalizeResult(false, null, null, "Pavo'ya gönderilecek satış kalemi yok.");

@@ -18,7 +18,7 @@ public sealed class ThermalReceiptPrinter : IReceiptPrinter
     private const double ReceiptWidthPx = 302.0;
 
     public Task<bool> OpenCashDrawerAsync(string? printerName, byte[] drawerCommand,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         return Task.Run(() =>
         {
@@ -42,7 +42,7 @@ public sealed class ThermalReceiptPrinter : IReceiptPrinter
     }
 
     public Task PrintAsync(string renderedText, byte[] drawerCommand, string? printerName,
-        int copies, CancellationToken ct)
+        int copies, CancellationToken ct = default)
     {
         // WPF print objects must be created on the UI thread, so the whole print job runs through
         // the application dispatcher.

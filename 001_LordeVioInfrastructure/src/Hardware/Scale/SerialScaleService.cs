@@ -42,7 +42,7 @@ namespace LordeVio.Infrastructure.Hardware.Scale
         /// Runs synchronously despite returning a Task. If Open throws, the result is false and no
         /// port is kept.
         /// </summary>
-        public Task<bool> TryConnectAsync(CancellationToken ct)
+        public Task<bool> TryConnectAsync(CancellationToken ct = default)
         {
             lock (_lock)
             {
