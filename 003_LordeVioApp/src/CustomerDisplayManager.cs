@@ -54,7 +54,7 @@ public sealed class CustomerDisplayManager : IDisposable
         var screens = System.Windows.Forms.Screen.AllScreens;
 
         if (!settings.ShowCustomerDisplay ||
-            settings.CustomerDisplayType != CustomerDisplayType.HardMonitor ||
+            settings.CustomerDisplayType != CustomerDisplayType.Monitor ||
             screens.Length < 2)
         {
             _displayWindow?.Close();

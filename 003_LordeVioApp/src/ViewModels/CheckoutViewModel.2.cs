@@ -4,15 +4,11 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Threading;
-using LordeVio.App.Infrastructure;
 using LordeVio.Core.Abstractions;
 using LordeVio.Core.Domain;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LordeVio.Infrastructure.Api;
-using LordeVio.Infrastructure.Api.Dtos;
 using LordeVio.Infrastructure.Data;
-using LordeVio.Infrastructure.Services;
 
 namespace LordeVio.App.ViewModels;
 

@@ -1,5 +1,6 @@
 using LordeVio.Core.Abstractions;
 using LordeVio.Core.Domain;
+using LordeVio.Core.Printing;
 using LordeVio.Infrastructure.Data;
 using LordeVio.Infrastructure.Hardware;
 using LordeVio.Infrastructure.Hardware.Printing;
@@ -89,7 +90,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         }
 
         // Veresiye yalnızca seçili bir cariye yazılabilir.
-        if (Payments.Any(p => p.Method == PaymentMethod.OnCredit)
+        if (Payments.Any(p => p.Method == PaymentMethod.Credit)
             && _selectedPartnerId == null)
         {
             ErrorMessage = "Veresiye için önce müşteri (cari) seçin.";
@@ -232,11 +233,11 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             {
                 // On-account payments bring in no money, so only cash and card become till
                 // movements; every non-cash method is recorded as a card sale.
-                foreach (var payment in Payments.Where(p => p.Method != PaymentMethod.OnCredit))
+                foreach (var payment in Payments.Where(p => p.Method != PaymentMethod.Credit))
                 {
                     var movementType = payment.Method == PaymentMethod.Cash
-                        ? CashMovementType.CashSale
-                        : CashMovementType.CardSale;
+                        ? CashMovementType.SaleCash
+                        : CashMovementType.SaleCard;
                     await _shiftStore.AddCashMovementAsync(shiftId, movementType, payment.Amount, "", null);
                 }
             }

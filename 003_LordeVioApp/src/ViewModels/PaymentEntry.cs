@@ -9,13 +9,13 @@ namespace LordeVio.App.ViewModels;
 public sealed record PaymentEntry(PaymentMethod Method, decimal Amount, decimal Tendered)
 {
     /// <summary>
-    /// Cash and Debt get their own names; every other payment method, including any added later, is
+    /// Cash and Credit get their own names; every other payment method, including any added later, is
     /// labelled as card.
     /// </summary>
     public string MethodName => Method switch
     {
         PaymentMethod.Cash => "Nakit",
-        PaymentMethod.Debt => "Veresiye",
+        PaymentMethod.Credit => "Veresiye",
         _ => "Kart",
     };
 

@@ -1,5 +1,6 @@
 using LordeVio.App.Navigation;
 using LordeVio.Core.Abstractions;
+using LordeVio.Core.Printing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LordeVio.Infrastructure.Hardware.Printing;

@@ -88,7 +88,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private void SetThemeLight() => ThemeMode = AppThemeMode.Light;
 
-    public bool IsDigitDisplay => CustomerDisplayType == CustomerDisplayType.Digit;
+    public bool IsDigitDisplay => CustomerDisplayType == CustomerDisplayType.DigitDisplay;
 
     /// <summary>
     /// The setter only reacts to true. Radio-button groups also write false to the option being
@@ -117,7 +117,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         get => IsDigitDisplay;
         set
         {
-            if (value) CustomerDisplayType = CustomerDisplayType.Digit;
+            if (value) CustomerDisplayType = CustomerDisplayType.DigitDisplay;
         }
     }
 
@@ -394,7 +394,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private async Task TestCashDrawerAsync()
     {
-        if (!LordeVio.Core.Abstractions.CashDrawerCommand.TryParse(CashDrawerCommandHex, out var bytes))
+        if (!LordeVio.Core.Printing.CashDrawerCommand.TryParse(CashDrawerCommandHex, out var bytes))
         {
             CashDrawerTestResult = "Geçersiz kod — hex baytları boşlukla ayırın (ör. 1B 70 00 19 FA).";
             return;
@@ -467,7 +467,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         settings.ReceiptPrinterName = SelectedPrinterName;
         // A command that does not parse is saved as the default sequence, so the stored value is
         // always parseable. Valid input is saved trimmed.
-        settings.CashDrawerCommandHex = LordeVio.Core.Abstractions.CashDrawerCommand.TryParse(CashDrawerCommandHex, out _)
+        settings.CashDrawerCommandHex = LordeVio.Core.Printing.CashDrawerCommand.TryParse(CashDrawerCommandHex, out _)
             ? CashDrawerCommandHex.Trim()
             : "1B 70 00 19 FA";
         settings.CustomerDisplayType = CustomerDisplayType;
