@@ -1,5 +1,4 @@
 using LordeVio.Core.Domain;
-using LordeVio.Core.Interfaces;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -19,9 +18,6 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
 
     [ObservableProperty]
     private string syncStatusText = "";
-
-    [ObservableProperty]
-    private bool isOnline;
 
     [ObservableProperty]
     private string partnerDisplayName = "";
@@ -55,14 +51,6 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     [ObservableProperty]
     private string searchText = "";
 
-    /// <summary>
-    /// Starts at "1" so a plain scan adds one unit; a change makes ClearQuantityCommand re-check
-    /// whether it can run.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ClearQuantityCommand))]
-    private string quantityMultiplierText = "1";
-
     [ObservableProperty]
     private decimal? liveWeight;
 
@@ -88,14 +76,14 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     private bool isPaymentOpen;
 
     [ObservableProperty]
-    private PaymentMethod? selectedPaymentMethod;
+    private PaymentMethod selectedPaymentMethod;
 
     /// <summary>
     /// Text and decimal forms of the tendered cash are kept as separate properties, each raising
     /// its own notification.
     /// </summary>
     [ObservableProperty]
-    private string cashTenderedText = "0";
+    private string cashTenderedText = "";
 
     [ObservableProperty]
     private decimal cashTendered;

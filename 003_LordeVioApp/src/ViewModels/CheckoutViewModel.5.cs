@@ -16,9 +16,6 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     private string discountEntryText = string.Empty;
 
     [ObservableProperty]
-    private bool isDiscountAmountMode;
-
-    [ObservableProperty]
     private decimal discountPreviewPercent;
 
     [ObservableProperty]
@@ -71,10 +68,6 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
 
     [ObservableProperty]
     private bool isSalesHistoryOpen;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(NextHistoryDayCommand))]
-    private DateTime historyDay;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SelectOlderSaleCommand))]

@@ -197,7 +197,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             // the shift.
             if (_session.OpenShiftId is long shiftId)
             {
-                var movementType = method == PaymentMethod.Cash ? CashMovementType.CReturnCash : CashMovementType.CReturnCard;
+                var movementType = method == PaymentMethod.Cash ? CashMovementType.CreditCollectionCash : CashMovementType.CreditCollectionCard;
                 await _shiftStore.AddCashMovementAsync(shiftId, movementType, amount, "Veresiye: " + CreditPartnerName);
             }
 
@@ -229,38 +229,76 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         }
     }
 
+    /// <summary>
+    /// Opens the credit-collection panel empty and the partner picker over it, so the cashier
+    /// picks the customer whose open receipts are loaded (see SelectPartner).
+    /// </summary>
+    [RelayCommand]
+    private void OpenCreditCollection()
+    {
+        ResetCreditCollection();
+        IsCreditCollectionOpen = true;
+        OpenPartnerPickerCore(PartnerPickerPurpose.CreditCollection);
+    }
+
+    [RelayCommand]
+    private void CloseCreditCollection() => IsCreditCollectionOpen = false;
+
     public ObservableCollection<CreditSaleRow> CreditSales { get; } = new();
-    [ObservableProperty] private string _creditPartnerName = "";
-    [ObservableProperty] private string _collectionAmountText = "";
 
     private readonly Cart _cart = new();
     private IReadOnlyDictionary<string, bool> _weighedByProductId = new Dictionary<string, bool>();
-    [ObservableProperty] private string _syncStatusText = "";
     [ObservableProperty] private bool _isOnline = true;
-    [ObservableProperty] private string _partnerDisplayName = "";
-    [ObservableProperty] private string _partnerSearchText = "";
     public ObservableCollection<PosPartnerOptionDto> PartnerSearchResults { get; } = new();
-    [ObservableProperty] private string _partnerSearchStatusText = "";
     private readonly DispatcherTimer _cartDraftTimer = new() { Interval = TimeSpan.FromMilliseconds(800) };
     public ObservableCollection<CartLineViewModel> CartLines { get; } = new();
     public ObservableCollection<Product> SearchResults { get; } = new();
     public ObservableCollection<QuickScreenGroupDto> QuickScreenGroups { get; } = new();
 
-    [ObservableProperty] private string _searchText = "";
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ClearQuantityCommand))] private string _quantityMultiplierText = "";
-    [ObservableProperty] private string _cashTenderedText = "";
-    [ObservableProperty] private IReadOnlyList<QuickScreenButtonUi> _activeQuickScreenButtons = Array.Empty<QuickScreenButtonUi>();
-    [ObservableProperty] private string _discountEntryText = "";
     /// <summary>
     /// "Tutar" (true) vs "%" (false) — aktif iskonto girişi tutardan mı yüzdeden mi alınacak.
     /// </summary>
     [ObservableProperty] private bool _isDiscountAmountMode = true;
     public ObservableCollection<SuspendedSale> SuspendedSales { get; } = new();
-    [ObservableProperty] private string _productSearchText = "";
-    [ObservableProperty] private string _zeroPriceEntryText = "";
     public ObservableCollection<PaymentEntry> Payments { get; } = new();
     public ObservableCollection<SaleHistoryEntry> HistorySales { get; } = new();
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(NextHistoryDayCommand))] private DateTime _historyDay = DateTime.Today;
+
+    private readonly ILocalCatalogStore _catalogStore;
+    private readonly IScaleService _scaleService;
+    private readonly ISettingsStore _settingsStore;
+    private readonly FiscalDeviceFactory _fiscalFactory;
+    private readonly IReceiptTemplateStore _templateStore;
+    private readonly IReceiptPrinter _printer;
+    private readonly ISyncQueue _syncQueue;
+    private readonly IKernelApiClient _api;
+    private readonly ShiftStore _shiftStore;
+    private readonly SuspendedSaleStore _suspendedSaleStore;
+    private readonly ISessionContext _session;
+    private readonly Navigation.INavigationService _navigation;
+    private readonly CustomerDisplayState _customerDisplay;
+    private readonly CachedQuickScreenStore _quickScreenCache;
+    private readonly ConnectivityState _connectivityState;
+    private readonly CachedTerminalConfigStore _terminalConfigCache;
+    private readonly ReceiptSequenceStore _receiptSequence;
+    private readonly CatalogSyncService _catalogSync;
+    private readonly CartDraftStore _cartDraftStore;
+    private readonly SaleHistoryStore _saleHistoryStore;
+    private readonly DispatcherTimer _syncStatusTimer;
+    private int _transientErrorToken;
+    private bool _cashTenderedIsPrefilled;
+    private bool _collectionAmountIsPrefilled;
+    // Set by the partner picker; overrides the terminal's default partner for the next sale.
+    private string? _selectedPartnerId;
+    private string? _selectedPartnerName;
+    private string? _walkInPartnerId;
+    private string? _walkInPartnerName;
+    private string? _pendingCollectionId2;
+    private PartnerPickerPurpose _partnerPickerPurpose;
+
+    /// <summary>What a partner picked in the popup is for: the sale, or a credit collection.</summary>
+    private enum PartnerPickerPurpose { Sale, CreditCollection }
 
     public CheckoutViewModel(
         ILocalCatalogStore catalogStore,
@@ -502,6 +540,20 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         // The live balance is fetched only when online. Until then the label shows the name and
         // code without a balance.
         if (IsOnline) _ = RefreshLiveBalanceAsync(partner.Id, partner.Name, partner.Id2);
+    }
+
+    private async Task RefreshLiveBalanceAsync(string partnerId, string name, string? id2)
+    {
+        try
+        {
+            var balance = await _api.GetPartnerLiveBalanceAsync(partnerId);
+            // A later pick or a finished sale may have replaced the partner meanwhile.
+            if (_selectedPartnerId == partnerId) PartnerDisplayName = FormatPartnerDisplay(name, id2, balance);
+        }
+        catch
+        {
+            // The label keeps the name and code without a balance.
+        }
     }
 
     private static string FormatPartnerDisplay(string name, string? id2, decimal? balance)
