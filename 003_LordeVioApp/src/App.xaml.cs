@@ -137,6 +137,8 @@ public partial class App : Application
             })
             .Build();
 
+        // Saved scale settings reach the scale before the host starts it (SerialScaleService.StartAsync).
+        _host.Services.GetRequiredService<SerialScaleService>().ApplySettings(_host.Services.GetRequiredService<ISettingsStore>().Load().Scale);
         _host.Start();
 
         ThemeManager.Apply(_host.Services.GetRequiredService<ISettingsStore>().Load().ThemeMode);
