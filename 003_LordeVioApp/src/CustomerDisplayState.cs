@@ -1,4 +1,5 @@
 using LordeVio.Core.Abstractions;
+using LordeVio.Infrastructure.Hardware.Display;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.ObjectModel;
 
@@ -6,7 +7,21 @@ namespace LordeVio.App;
 
 public sealed class CustomerDisplayState : ObservableObject
 {
+    private static readonly string[] ImageExtensions = [".jpg", ".jpeg", ".png", ".bmp", ".gif"];
+    private readonly ISettingsStore _settingsStore;
+    private readonly PoleDisplayService _poleDisplay;
+
+    public CustomerDisplayState(ISettingsStore settingsStore, PoleDisplayService poleDisplay)
+    {
+        _settingsStore = settingsStore;
+        _poleDisplay = poleDisplay;
+        RefreshAdFolder();
+    }
+
     public ObservableCollection<CustomerDisplayLine> Lines { get; } = [];
+
+    /// <summary>Müşteri ekranında boştayken gösterilen reklam görsellerinin tam yolları.</summary>
+    public ObservableCollection<string> AdImages { get; } = [];
 
     private string _totalFormatted = "0.00 TL";
     public string TotalFormatted
@@ -20,6 +35,31 @@ public sealed class CustomerDisplayState : ObservableObject
     {
         get => _isIdle;
         set => SetProperty(ref _isIdle, value);
+    }
+
+    public void Clear() => UpdateCart([], 0m, 0m, 0m);
+
+    public void UpdateCart(IEnumerable<CustomerDisplayLine> lines, decimal subtotal, decimal vatTotal, decimal grandTotal)
+    {
+        Lines.Clear();
+        foreach (var line in lines) Lines.Add(line);
+        TotalFormatted = $"{grandTotal:#,0.00} TL";
+        IsIdle = Lines.Count == 0;
+
+        // Rakam göstergesi seçiliyse genel toplam, ayarlardaki Test düğmesinin yaptığı gibi gönderilir.
+        var settings = _settingsStore.Load();
+        if (settings.ShowCustomerDisplay && settings.CustomerDisplayType == CustomerDisplayType.DigitDisplay)
+            _poleDisplay.Test(settings.PoleDisplayPortName, settings.PoleDisplayBaudRate, grandTotal, settings.PoleDisplaySendDecimalPoint, out _);
+    }
+
+    public void RefreshAdFolder()
+    {
+        AdImages.Clear();
+        var folder = _settingsStore.Load().AdSlideshowFolderPath;
+        if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder))
+            return;
+        foreach (var file in Directory.EnumerateFiles(folder).Where(f => ImageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())).Order())
+            AdImages.Add(file);
     }
 }
 
