@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using LordeVio.Core.Abstractions;
 using LordeVio.Core.Domain;
 using LordeVio.Licensing;
@@ -867,14 +868,14 @@ public sealed class SharedDbKernelClient : IKernelApiClient
 
     private sealed class SalePayload
     {
-        public string? Id2 { get; set; }
-        public string? PartnerId { get; set; }
-        public string? CashierId { get; set; }
-        public string? CashierName { get; set; }
-        public string? ShiftId2 { get; set; }
-        public string? Date { get; set; }
+        [JsonPropertyName("invoice_id")] public string? Id2 { get; set; }
+        [JsonPropertyName("partner_id")] public string? PartnerId { get; set; }
+        [JsonPropertyName("cashier_id")] public string? CashierId { get; set; }
+        [JsonPropertyName("cashier_name")] public string? CashierName { get; set; }
+        [JsonPropertyName("shift_id")] public string? ShiftId2 { get; set; }
+        [JsonPropertyName("created_at")] public string? Date { get; set; }
         /// <summary>Fiş sıra numarası (boş gelirse Id2 kullanılır).</summary>
-        public string? PosReceiptNo { get; set; }
+        [JsonPropertyName("receipt_no")] public string? PosReceiptNo { get; set; }
         public List<SalePaymentPayload> Payments { get; set; } = [];
         public List<SaleLinePayload> Lines { get; set; } = [];
     }
@@ -921,19 +922,20 @@ public sealed class SharedDbKernelClient : IKernelApiClient
 
     private sealed class SaleLinePayload
     {
-        public string? ProductId { get; set; }
-        public string? Name { get; set; }
-        public string? UnitId { get; set; }
+        [JsonPropertyName("product_id")] public string? ProductId { get; set; }
+        [JsonPropertyName("product_name")] public string? Name { get; set; }
+        [JsonPropertyName("unit_id")] public string? UnitId { get; set; }
         public decimal Quantity { get; set; }
-        public decimal UnitPrice { get; set; }
-        public decimal DiscountRate { get; set; }
-        public string? VatRateId { get; set; }
-        public decimal? VatRate { get; set; }
+        /// <summary>KDV hariç, iskontosuz birim fiyat; App bunu amount_incl_vat adıyla gönderir.</summary>
+        [JsonPropertyName("amount_incl_vat")] public decimal UnitPrice { get; set; }
+        [JsonPropertyName("discount_rate")] public decimal DiscountRate { get; set; }
+        [JsonPropertyName("vat_rate_id")] public string? VatRateId { get; set; }
+        [JsonPropertyName("vat_rate")] public decimal? VatRate { get; set; }
     }
 
     private sealed class ShiftOpenPayload
     {
-        public string? Id2 { get; set; }
+        [JsonPropertyName("shiftId")] public string? Id2 { get; set; }
         public string? CashierId { get; set; }
         public string? CashierName { get; set; }
         public decimal OpeningCash { get; set; }
@@ -942,8 +944,8 @@ public sealed class SharedDbKernelClient : IKernelApiClient
 
     private sealed class ShiftClosePayload
     {
-        public decimal ClosingCashCounted { get; set; }
-        public decimal ClosingCashExpected { get; set; }
+        [JsonPropertyName("closingCash")] public decimal ClosingCashCounted { get; set; }
+        [JsonPropertyName("expectedCash")] public decimal ClosingCashExpected { get; set; }
         public string? ClosedAt { get; set; }
     }
 
