@@ -20,7 +20,7 @@ public sealed class LocalStoreTests : IDisposable
         try { Directory.Delete(_dir, true); } catch { }
     }
 
-    internal static CartLine Line(string name, decimal qty, decimal unitPrice, decimal vat, decimal discount = 0m) => new()
+    private static CartLine Line(string name, decimal qty, decimal unitPrice, decimal vat, decimal discount = 0m) => new()
     {
         ProductId = "1", ProductName = name, UnitId = "1", UnitCode = "C62", UnitName = "Adet", VatRateId = vat.ToString(),
         Quantity = qty, UnitPrice = unitPrice, VatRate = vat, DiscountRate = discount,
