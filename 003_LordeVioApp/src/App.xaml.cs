@@ -145,9 +145,6 @@ public partial class App : Application
 
         _host.Services.GetRequiredService<SyncWorker>();
 
-        foreach (var hosted in _host.Services.GetServices<IHostedService>())
-            _ = hosted.StartAsync(CancellationToken.None);
-
         var lifetime = _host.Services.GetRequiredService<AppLifetime>();
         var window = new MainWindow(lifetime)
         {

@@ -479,7 +479,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             InvoiceNo = receiptNo,
             CashierName = MaskCashierName(_session.CashierName ?? ""),
             Lines = _cart.Lines
-                .Select(l => new ReceiptLineModel(l.ProductName, l.Quantity, l.UnitPrice, l.LineTotal))
+                .Select(l => new ReceiptLineModel(l.ProductName, l.Quantity, l.UnitPriceGross, l.LineTotal))
                 .ToList(),
             Subtotal = Subtotal,
             VatTotal = VatTotal,
