@@ -2,6 +2,7 @@ using LordeVio.Core.Abstractions;
 using LordeVio.Infrastructure.Hardware.Display;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.ObjectModel;
+using System.Windows.Threading;
 
 namespace LordeVio.App;
 
@@ -16,6 +17,23 @@ public sealed class CustomerDisplayState : ObservableObject
         _settingsStore = settingsStore;
         _poleDisplay = poleDisplay;
         RefreshAdFolder();
+        // Boştayken reklam görselleri sırayla gösterilir.
+        _adTimer.Tick += (_, _) =>
+        {
+            if (IsIdle && AdImages.Count > 1)
+                CurrentAdImage = AdImages[(AdImages.IndexOf(CurrentAdImage ?? "") + 1) % AdImages.Count];
+        };
+        _adTimer.Start();
+    }
+
+    private readonly DispatcherTimer _adTimer = new() { Interval = TimeSpan.FromSeconds(8) };
+
+    private string? _currentAdImage;
+    /// <summary>Müşteri ekranında şu an gösterilen reklam görseli; klasörde görsel yoksa null.</summary>
+    public string? CurrentAdImage
+    {
+        get => _currentAdImage;
+        private set => SetProperty(ref _currentAdImage, value);
     }
 
     public ObservableCollection<CustomerDisplayLine> Lines { get; } = [];
@@ -56,10 +74,10 @@ public sealed class CustomerDisplayState : ObservableObject
     {
         AdImages.Clear();
         var folder = _settingsStore.Load().AdSlideshowFolderPath;
-        if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder))
-            return;
-        foreach (var file in Directory.EnumerateFiles(folder).Where(f => ImageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())).Order())
-            AdImages.Add(file);
+        if (!string.IsNullOrWhiteSpace(folder) && Directory.Exists(folder))
+            foreach (var file in Directory.EnumerateFiles(folder).Where(f => ImageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())).Order())
+                AdImages.Add(file);
+        CurrentAdImage = AdImages.FirstOrDefault();
     }
 }
 
