@@ -35,6 +35,10 @@ public sealed class CachedCashierStore
         public long can_sell_on_credit { get; set; }
     }
 
+    private const string SelectRows =
+        "SELECT cashier_id, name, role, can_apply_discount, max_discount_percent, can_switch_partner, can_sell_on_credit " +
+        "FROM cached_cashiers WHERE warehouse_id = @WarehouseId";
+
     /// <summary>
     /// Deponun listesini yenisiyle değiştirir: listede olmayanlar silinir, kalanların PIN özeti
     /// korunur.
@@ -81,10 +85,7 @@ public sealed class CachedCashierStore
     {
         using var connection = _database.OpenConnection();
         var rows = await connection.QueryAsync<cached_cashier_row>(
-            """
-            SELECT cashier_id, name, role, can_apply_discount, max_discount_percent, can_switch_partner, can_sell_on_credit
-            FROM cached_cashiers WHERE warehouse_id = @WarehouseId ORDER BY name
-            """,
+            SelectRows + " ORDER BY name",
             new { WarehouseId = warehouseId });
         return [.. rows.Select(r => new CashierDto(
             r.cashier_id, r.name, [new CashierAssignmentDto(warehouseId, r.role)],
@@ -133,10 +134,7 @@ public sealed class CachedCashierStore
     {
         using var connection = _database.OpenConnection();
         var r = await connection.QueryFirstOrDefaultAsync<cached_cashier_row>(
-            """
-            SELECT cashier_id, name, role, can_apply_discount, max_discount_percent, can_switch_partner, can_sell_on_credit
-            FROM cached_cashiers WHERE warehouse_id = @WarehouseId AND cashier_id = @CashierId
-            """,
+            SelectRows + " AND cashier_id = @CashierId",
             new { WarehouseId = warehouseId, CashierId = cashierId });
         return r is null
             ? null
