@@ -113,8 +113,8 @@ public static class BackOfficeDemoDb
             "INSERT INTO Devices(Id, Name, DeviceKey, ReceiptPrefix, WarehouseId, CashAccountId, CardAccountId, CreatedAt) VALUES (@Id, @Name, @Key, @Prefix, @WarehouseId, @CashAccountId, @CardAccountId, @now)",
             new[]
             {
-                new { Id = DemoDeviceId, Name = DemoDeviceName, Key = DemoDeviceKey, Prefix = "K1", WarehouseId, CashAccountId, CardAccountId, now },
-                new { Id = SecondDeviceId, Name = SecondDeviceName, Key = SecondDeviceKey, Prefix = "K2", WarehouseId, CashAccountId, CardAccountId, now },
+                new { Id = DemoDeviceId, Name = DemoDeviceName, Key = DemoDeviceKey, Prefix = "KS1", WarehouseId, CashAccountId, CardAccountId, now },
+                new { Id = SecondDeviceId, Name = SecondDeviceName, Key = SecondDeviceKey, Prefix = "KS2", WarehouseId, CashAccountId, CardAccountId, now },
             }, tx);
         c.Execute(
             "INSERT INTO Cashiers(Id, Name, PinHash, PinSalt, Role, WarehouseId, CanApplyDiscount, MaxDiscountPercent, CanSwitchPartner, CanSellOnCredit, CreatedAt)\n" +

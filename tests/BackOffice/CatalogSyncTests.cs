@@ -13,7 +13,7 @@ public class CatalogSyncTests
         await t.Sync.RefreshAsync(default);
 
         var config = await t.TerminalConfig.GetAsync(default);
-        Assert.Equal((DemoDeviceName, "1", true), (config!.Name, config.TerminalId, config.Active));
+        Assert.Equal((DemoDeviceName, "KS1", "1", true), (config!.Name, config.ReceiptPrefix, config.TerminalId, config.Active));
         var settings = t.Settings.Load();
         Assert.Equal(("1", WarehouseName), (settings.DefaultWarehouseId, settings.DefaultWarehouseName));
         Assert.Equal(("1", "Perakende Müşteri"), (settings.WalkInPartnerId, settings.WalkInPartnerName));

@@ -1,4 +1,5 @@
 using LordeVio.Core.Abstractions;
+using LordeVio.Infrastructure.Settings;
 using LordeVio.Infrastructure.Shared;
 using LordeVio.Licensing;
 using LordeVio.Stubs;
@@ -49,5 +50,28 @@ public class DeviceLinkTests
         {
             File.Delete(PosPaths.IniPath);
         }
+    }
+
+    [Fact]
+    public async Task Settings_loaded_while_other_stores_save_keep_the_device_key()
+    {
+        using var t = new BackOfficeTerminal();
+
+        // Several stores, as start-up, SyncWorker and CatalogSyncService load and save at once.
+        var keys = await Task.WhenAll(Enumerable.Range(0, 8).Select(i => Task.Run(() =>
+        {
+            var store = new JsonSettingsStore();
+            var seen = new List<string>();
+            for (var n = 0; n < 2000; n++)
+            {
+                var s = store.Load();
+                seen.Add(s.DeviceKey);
+                s.LastOnlineAtUtc = $"{i}-{n}";
+                store.Save(s);
+            }
+            return seen;
+        })));
+
+        Assert.Equal([DemoDeviceKey], keys.SelectMany(k => k).Distinct());
     }
 }

@@ -8,6 +8,8 @@ namespace LordeVio.Infrastructure.Settings
     {
         private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
         private static string SettingsPath => PosPaths.SettingsPath;
+        // Shared by every instance, so a Load never reads the file while a Save rewrites it.
+        private static readonly object FileLock = new();
 
         /// <summary>
         /// A missing file, an unreadable or malformed file, and JSON null all yield default
@@ -20,7 +22,8 @@ namespace LordeVio.Infrastructure.Settings
 
             try
             {
-                var json = File.ReadAllText(SettingsPath);
+                string json;
+                lock (FileLock) json = File.ReadAllText(SettingsPath);
                 return JsonSerializer.Deserialize<PosSettings>(json, JsonOptions) ?? new PosSettings();
             }
             catch
@@ -33,7 +36,8 @@ namespace LordeVio.Infrastructure.Settings
         {
             // Creates the settings folder on first save. The file is fully replaced each time.
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
-            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings, JsonOptions));
+            var json = JsonSerializer.Serialize(settings, JsonOptions);
+            lock (FileLock) File.WriteAllText(SettingsPath, json);
         }
     }
 }
