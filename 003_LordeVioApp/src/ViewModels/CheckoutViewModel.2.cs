@@ -155,6 +155,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             // CartDiscountRate is not restored.
             var vm = new CartLineViewModel(line) { Quantity = line.Quantity };
             vm.RemoveRequested += (_, _) => RemoveLine(vm);
+            vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CartLineViewModel.Quantity)) RecalculateTotals(); };
             CartLines.Add(vm);
         }
 
@@ -665,6 +666,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         Product product = PendingWeighedProduct;
         PendingWeighedProduct = null;
         await TryAddProductAsync(product, weight);
+        QuantityMultiplierText = "";
     }
 
     [RelayCommand]
@@ -678,6 +680,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         Product product = PendingWeighedProduct;
         PendingWeighedProduct = null;
         await TryAddProductAsync(product, manualQuantity);
+        QuantityMultiplierText = "";
     }
 
     [RelayCommand]
@@ -716,6 +719,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
 
             var vm = new CartLineViewModel(line) { Quantity = quantity };
             vm.RemoveRequested += (_, _) => RemoveLine(vm);
+            vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CartLineViewModel.Quantity)) RecalculateTotals(); };
             CartLines.Add(vm);
 
             LastAddedLine = vm;

@@ -59,6 +59,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             // no open receipts.
             CreditDetailRow = CreditSales.FirstOrDefault();
             OnCreditSelectionChanged();
+            CollectionSuccess = successMessage;
         }
         catch (Exception ex)
         {
@@ -214,9 +215,9 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             // Listeyi sunucudan yeniden çek (kapanan fişler biter, yarım fiş kalan
             // kalanı gösterir) + ne olduğunu panelde göster.
             IsCreditLoading = false;
-            // The success message is passed into the reload because the reload first replaces
-            // CollectionSuccess with its argument. A message set before the call would be
-            // overwritten.
+            // The success message is passed into the reload because the reload sets
+            // CollectionSuccess to its argument once the list is rebuilt. A message set before the
+            // call would be overwritten.
             await LoadCreditAccountAsync(CreditPartnerId, successMsg);
         }
         catch (Exception ex)
@@ -596,6 +597,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         {
             var vm = new CartLineViewModel(line) { Quantity = line.Quantity };
             vm.RemoveRequested += (_, _) => RemoveLine(vm);
+            vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CartLineViewModel.Quantity)) RecalculateTotals(); };
             CartLines.Add(vm);
         }
 
