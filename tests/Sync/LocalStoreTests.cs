@@ -177,4 +177,16 @@ public sealed class LocalStoreTests : IDisposable
         foreach (var year in new[] { 2025, 2025, 2026, 2025 }) got.Add(await seq.NextAsync(year, Ct));
         Assert.Equal([1L, 2L, 1L, 3L], got);
     }
+
+    [Fact]
+    public async Task Overlapping_calls_never_share_a_receipt_number()
+    {
+        var seq = new ReceiptSequenceStore(_db);
+        // Sixteen threads draw 60 numbers each at the same time.
+        var drawn = await Task.WhenAll(Enumerable.Range(0, 16).Select(_ => Task.Factory.StartNew(
+            () => Enumerable.Range(0, 60).Select(_ => seq.NextAsync(2025, Ct).GetAwaiter().GetResult()).ToList(),
+            TaskCreationOptions.LongRunning)));
+
+        Assert.Equal(Enumerable.Range(1, 960).Select(i => (long)i), drawn.SelectMany(n => n).Order());
+    }
 }

@@ -20,10 +20,11 @@ public sealed class PavoStateStore
     public async Task<(string Fingerprint, long Sequence)> NextAsync(CancellationToken ct)
     {
         using var connection = _database.OpenConnection();
-        // The read and the upsert run with no transaction, so two concurrent callers can get the
-        // same sequence.
+        // The read and the upsert run in one transaction that takes the write lock when it begins,
+        // so a concurrent caller waits and reads the sequence written here.
+        using var tx = connection.BeginTransaction();
         var existing = await connection.QueryFirstOrDefaultAsync<(string Fingerprint, long LastSequence)>(
-            "SELECT fingerprint, last_sequence FROM pavo_state WHERE id = 1");
+            "SELECT fingerprint, last_sequence FROM pavo_state WHERE id = 1", transaction: tx);
         // An empty stored fingerprint is treated like a missing row and is replaced by a new one.
         var fingerprint = string.IsNullOrEmpty(existing.Fingerprint)
             ? $"LordeVio-{Environment.MachineName}-{Guid.NewGuid():N}"
@@ -36,7 +37,8 @@ public sealed class PavoStateStore
             INSERT INTO pavo_state (id, fingerprint, last_sequence) VALUES (1, @Fingerprint, @Sequence)
             ON CONFLICT(id) DO UPDATE SET fingerprint = @Fingerprint, last_sequence = @Sequence
             """,
-            new { Fingerprint = fingerprint, Sequence = sequence });
+            new { Fingerprint = fingerprint, Sequence = sequence }, tx);
+        tx.Commit();
 
         return (fingerprint, sequence);
     }
