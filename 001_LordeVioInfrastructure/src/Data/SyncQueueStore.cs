@@ -1,5 +1,6 @@
 using LordeVio.Core.Abstractions;
 using Dapper;
+using System.Globalization;
 
 namespace LordeVio.Infrastructure.Data;
 
@@ -84,12 +85,13 @@ SELECT last_insert_rowid();";
     }
 
     /// <summary>
-    /// Timestamps are stored as text, so they are parsed back here; null text stays null.
+    /// Timestamps are stored as round-trip UTC text, so they are parsed back as UTC; null text
+    /// stays null.
     /// </summary>
     private static SyncQueueItem Map(Row r) => new()
     {
         Id = r.id,
-        CreatedAtUtc = DateTime.Parse(r.created_at),
+        CreatedAtUtc = DateTime.Parse(r.created_at, null, DateTimeStyles.RoundtripKind),
         OperationType = r.operation_type,
         Method = r.method,
         Path = r.path,
@@ -103,9 +105,9 @@ SELECT last_insert_rowid();";
             _ => SyncStatus.Failed
         },
         AttemptCount = r.attempt_count,
-        LastAttemptAtUtc = r.last_attempt_at is null ? null : DateTime.Parse(r.last_attempt_at),
+        LastAttemptAtUtc = r.last_attempt_at is null ? null : DateTime.Parse(r.last_attempt_at, null, DateTimeStyles.RoundtripKind),
         LastError = r.last_error,
-        SyncedAtUtc = r.synced_at is null ? null : DateTime.Parse(r.synced_at),
+        SyncedAtUtc = r.synced_at is null ? null : DateTime.Parse(r.synced_at, null, DateTimeStyles.RoundtripKind),
         SyncedServerId = r.synced_server_id
     };
 

@@ -41,7 +41,8 @@ public sealed class SharedDb
         conn.Open();
         // `busy_timeout` bağlantı başına bir pragmadır; her açılan bağlantıda yeniden ayarlanır
         // ki kilitli DB'de hemen hata vermek yerine beklensin.
-        conn.Execute("PRAGMA foreign_keys=ON; PRAGMA busy_timeout=15000; PRAGMA journal_mode=DELETE;");
+        try { conn.Execute("PRAGMA foreign_keys=ON; PRAGMA busy_timeout=15000; PRAGMA journal_mode=DELETE;"); }
+        catch { conn.Dispose(); throw; }
         return conn;
     }
 

@@ -35,8 +35,7 @@ public sealed class CatalogSyncService
 
     public async Task RefreshAsync(CancellationToken ct = default)
     {
-        // Keeps locally set fields the server does not provide; the same instance is saved again
-        // below.
+        // Keeps locally set fields the server does not provide; each save below reloads first.
         var settings = _settingsStore.Load();   // var olanı koru (ör. DefaultWarehouse, WalkInPartner)
         try
         {
@@ -55,6 +54,9 @@ public sealed class CatalogSyncService
                 if (settings.DefaultWarehouseId != (myTerminal.WarehouseId ?? "") ||
                     settings.DefaultWarehouseName != (myTerminal.WarehouseName ?? ""))
                 {
+                    // Reloaded just before the save, so a write another worker made since the start
+                    // of this run is kept.
+                    settings = _settingsStore.Load();
                     settings.DefaultWarehouseId = myTerminal.WarehouseId ?? "";
                     settings.DefaultWarehouseName = myTerminal.WarehouseName ?? "";
                     _settingsStore.Save(settings);
@@ -110,6 +112,7 @@ public sealed class CatalogSyncService
             {
                 if (walkInPartner.Id != settings.WalkInPartnerId || walkInPartner.Name != settings.WalkInPartnerName)
                 {
+                    settings = _settingsStore.Load();
                     settings.WalkInPartnerId = walkInPartner.Id;
                     settings.WalkInPartnerName = walkInPartner.Name;
                     _settingsStore.Save(settings);

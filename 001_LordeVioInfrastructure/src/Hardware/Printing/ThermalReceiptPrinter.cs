@@ -30,7 +30,7 @@ public sealed class ThermalReceiptPrinter : IReceiptPrinter
                     using var server = new LocalPrintServer();
                     // With no printer name given, the drawer command goes to the default print
                     // queue.
-                    var queue = LocalPrintServer.GetDefaultPrintQueue();
+                    using var queue = LocalPrintServer.GetDefaultPrintQueue();
                     name = queue.FullName;
                 }
                 // Any failure, including a missing queue or a send error, is reported as false
@@ -102,13 +102,16 @@ public sealed class ThermalReceiptPrinter : IReceiptPrinter
             // Kopya sayısı önce PrintTicket ile verilir; CopyCount
             // desteklenmiyorsa döngüye düşüyoruz.
             var safeCopies = Math.Max(1, copies);
-            // True only when the print ticket accepted CopyCount, so the printer makes the copies
-            // itself.
+            // True only when the printer reports it can make that many copies itself; MaxCopyCount
+            // is null for a printer without copy support.
             var llmInPrinter = false;
             try
             {
-                dialog.PrintTicket.CopyCount = safeCopies;
-                llmInPrinter = true;
+                if (dialog.PrintQueue.GetPrintCapabilities().MaxCopyCount >= safeCopies)
+                {
+                    dialog.PrintTicket.CopyCount = safeCopies;
+                    llmInPrinter = true;
+                }
             }
             catch { /* yazıcı CopyCount'u desteklemiyorsa */ }
 
