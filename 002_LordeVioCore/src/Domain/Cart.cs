@@ -41,8 +41,16 @@ public sealed class CartLine
 
     /// <summary>
     /// Gross amount of the line BEFORE discount, summed in <see cref="Cart.GrandTotalBeforeDiscount"/>.
+    /// Rounded like <see cref="LineTotal"/> (net first, then VAT), so an undiscounted line shows no discount.
     /// </summary>
-    public decimal LineTotalBeforeDiscount => Math.Round(Quantity * UnitPrice * (1 + VatRate / 100m), 2, MidpointRounding.AwayFromZero);
+    public decimal LineTotalBeforeDiscount
+    {
+        get
+        {
+            var net = Math.Round(Quantity * UnitPrice, 2, MidpointRounding.AwayFromZero);
+            return net + Math.Round(net * VatRate / 100m, 2, MidpointRounding.AwayFromZero);
+        }
+    }
 }
 
 /// <summary>
