@@ -75,6 +75,9 @@ public sealed class CustomerDisplayManager : IDisposable
             {
                 DataContext = _state
             };
+            // A window closed by the user or the system cannot be shown again, so the next refresh
+            // makes a new one.
+            _displayWindow.Closed += (_, _) => _displayWindow = null;
         }
 
         if (_displayWindow.IsVisible &&

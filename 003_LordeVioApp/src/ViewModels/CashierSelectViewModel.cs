@@ -258,14 +258,14 @@ public sealed partial class CashierSelectViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Never throws — a failure here is treated by the caller like "no connection", and the offline
-    /// path itself copes with a missing device session. <see cref="EnsureDeviceSessionAsync"/> stays
-    /// throwing where a real failure needs a real surfaced error.
+    /// Throws only the database's own answer (KernelApiException, e.g. a revoked device key), which
+    /// must not lead to an offline login; any other failure is treated by the caller like "no
+    /// connection", and the offline path itself copes with a missing device session.
     /// </summary>
     private async Task<bool> TryEnsureDeviceSessionAsync()
     {
         try { await EnsureDeviceSessionAsync(); return true; }
-        catch { return false; }
+        catch (Exception ex) when (ex is not KernelApiException) { return false; }
     }
 
     /// <summary>
@@ -420,9 +420,11 @@ public sealed partial class CashierSelectViewModel : ViewModelBase, IDisposable
                 }
                 catch (KernelApiException exAuth) when (IsDeviceSessionError(exAuth.ErrorCode))
                 {
-                    // A dead session token isn't a wrong PIN — drop it and fall through to local
-                    // verification below; the next attempt re-establishes the session.
+                    // A dead or revoked session isn't a wrong PIN, but the database did answer, so
+                    // there is no offline login either: drop it and show the answer; the next
+                    // attempt re-establishes the session.
                     _session.ClearDeviceSession();
+                    throw;
                 }
                 catch (KernelApiException)
                 {

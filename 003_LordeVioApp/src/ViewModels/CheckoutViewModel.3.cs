@@ -109,6 +109,17 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             var invoiceId = $"POS-{_session.DeviceId}-{_session.OpenShiftId}-{DateTime.UtcNow:yyyyMMddHHmmssfff}";
             string? fiscalReceiptNo = null;
 
+            var terminalConfig = await _terminalConfigCache.GetAsync();
+            var (partnerId, partnerName) = await ResolveSalePartnerAsync(terminalConfig, settings);
+            // Checked before the fiscal device is called and the sequence is drawn, so a missing
+            // partner neither prints a fiscal receipt nor uses up a receipt number.
+            if (string.IsNullOrEmpty(partnerId))
+            {
+                ErrorMessage = "\"Perakende Müşteri\" carisi henüz bu terminale hiç senkronlanmadı — "
+                    + "en az bir kez veritabanı bağlıyken giriş yapıp bekleyin, sonra tekrar deneyin.";
+                return;
+            }
+
             if (!forceNoFiscal)
             {
                 // Every step below must succeed before anything is written locally; any early
@@ -173,20 +184,10 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
 
             // Fiş öneki terminal yapılandırmasından gelir; 3 karakter değilse "TMP" kullanılır.
             var receiptYear = DateTime.Now.Year;
-            var terminalConfig = await _terminalConfigCache.GetAsync();
             var configuredPrefix = terminalConfig?.ReceiptPrefix;
             // A configured prefix is used only when it has exactly three characters, so receipt
             // numbers keep a fixed layout.
             var receiptPrefix = configuredPrefix != null && configuredPrefix.Length == 3 ? configuredPrefix : "TMP";
-            var (partnerId, partnerName) = await ResolveSalePartnerAsync(terminalConfig, settings);
-            // Checked before the sequence is drawn, so a missing partner does not use up a receipt
-            // number.
-            if (string.IsNullOrEmpty(partnerId))
-            {
-                ErrorMessage = "\"Perakende Müşteri\" carisi henüz bu terminale hiç senkronlanmadı — "
-                    + "en az bir kez veritabanı bağlıyken giriş yapıp bekleyin, sonra tekrar deneyin.";
-                return;
-            }
 
             // Drawn after all checks that can abort; a failure after this point leaves a gap in
             // the sequence.
@@ -245,7 +246,10 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             // History and printing read the cart and Payments, so both must run before the reset
             // below.
             await SaveSaleHistoryAsync(invoiceId, receiptNo, fiscalReceiptNo, partnerName);
-            await PrintReceiptAsync(receiptNo, fiscalReceiptNo);
+            // The sale is recorded by now, so a printer failure is only reported and the sale
+            // still completes.
+            try { await PrintReceiptAsync(receiptNo, fiscalReceiptNo); }
+            catch (Exception ex) { ErrorMessage = $"Fiş yazdırılamadı: {ex.Message}"; }
 
             // The cart is cleared only after everything is recorded, so an exception above keeps
             // the sale on screen.

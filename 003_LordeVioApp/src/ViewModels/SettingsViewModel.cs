@@ -414,7 +414,13 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private void ClearAdFolder() => AdSlideshowFolderPath = "";
 
     [RelayCommand]
-    private void Back() => _navigation.NavigateTo<CashierSelectViewModel>();
+    private void Back()
+    {
+        // A scale test applied the form's unsaved values; leaving without saving restores the
+        // stored ones.
+        _scaleService.ApplySettings(_settingsStore.Load().Scale);
+        _navigation.NavigateTo<CashierSelectViewModel>();
+    }
 
     [RelayCommand]
     private async Task TestScaleAsync()

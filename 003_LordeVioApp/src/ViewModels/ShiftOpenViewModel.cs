@@ -43,8 +43,9 @@ public sealed partial class ShiftOpenViewModel : ViewModelBase
             // The server-facing id combines the device id with a UTC timestamp to the millisecond,
             // e.g. "POS-7-20240101120000123"; two opens within the same millisecond on one device
             // would collide.
-            var shiftId2 = $"POS-{session.DeviceId}-{DateTime.UtcNow:yyyyMMddHHmmssfff}";
-            var shiftId = await shiftStore.OpenShiftAsync(
+            // A retry after a failed queue reuses the shift the first attempt opened locally.
+            var shiftId2 = session.OpenShiftId2 ?? $"POS-{session.DeviceId}-{DateTime.UtcNow:yyyyMMddHHmmssfff}";
+            var shiftId = session.OpenShiftId ?? await shiftStore.OpenShiftAsync(
                 session.CashierId,
                 session.CashierName,
                 session.DeviceId,

@@ -68,9 +68,10 @@ public partial class CheckoutView : UserControl
         // needs doing then.
         if (SearchBox.IsKeyboardFocused) { return; }
 
-        // Overlay search boxes keep their focus.
+        // Overlay search boxes and the quantity box (its Enter hands focus back) keep their focus.
         if (Keyboard.FocusedElement == ProductSearchBox
-            || Keyboard.FocusedElement == PartnerSearchBox)
+            || Keyboard.FocusedElement == PartnerSearchBox
+            || Keyboard.FocusedElement == QuantityBox)
         {
             return;
         }
