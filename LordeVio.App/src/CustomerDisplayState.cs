@@ -67,7 +67,7 @@ public sealed class CustomerDisplayState : ObservableObject
         // Rakam göstergesi seçiliyse genel toplam, ayarlardaki Test düğmesinin yaptığı gibi gönderilir.
         var settings = _settingsStore.Load();
         if (settings.ShowCustomerDisplay && settings.CustomerDisplayType == CustomerDisplayType.DigitDisplay)
-            _poleDisplay.Test(settings.PoleDisplayPortName, settings.PoleDisplayBaudRate, grandTotal, settings.PoleDisplaySendDecimalPoint, out _);
+            _poleDisplay.TryShowAmount(settings.PoleDisplayPortName, settings.PoleDisplayBaudRate, grandTotal, settings.PoleDisplaySendDecimalPoint, out _);
     }
 
     public void RefreshAdFolder()

@@ -378,7 +378,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         // user what the display should show.
         var amount = 1234.56m;
         var sample = PoleDisplayService.FormatAmount(amount, PoleDisplaySendDecimalPoint);
-        PoleDisplayTestResult = _poleDisplay.Test(
+        PoleDisplayTestResult = _poleDisplay.TryShowAmount(
             PoleDisplayPortName,
             PoleDisplayBaudRate,
             amount,

@@ -81,10 +81,10 @@ public sealed class CachedTerminalConfigStore
     }
 
     /// <summary>
-    /// Clears only the active flag and timestamp; all other settings stay cached. Despite the name,
-    /// it runs whenever the row exists and does nothing when it does not.
+    /// Clears only the active flag and timestamp; all other settings stay cached. It does nothing
+    /// when no row exists.
     /// </summary>
-    public async Task MarkInactiveIfLinkedAsync(CancellationToken ct)
+    public async Task MarkInactiveAsync(CancellationToken ct)
     {
         using var connection = _database.OpenConnection();
         await connection.ExecuteAsync(

@@ -44,13 +44,13 @@ public sealed class ReceiptTemplateStore : IReceiptTemplateStore
         {
             await conn.ExecuteAsync(
                 "INSERT INTO receipt_templates (name, is_active, header_text, line_format, footer_text, updated_at)\r\nVALUES (@Name, @IsActive, @HeaderText, @LineFormat, @FooterText, @Now)",
-                new { template.Name, IsActive = template.IsActive ? 1 : 0, template.HeaderText, template.LineFormat, template.FooterText, Now = System.DateTime.UtcNow.ToString("O") }, tx);
+                new { template.Name, IsActive = template.IsActive ? 1 : 0, template.HeaderText, template.LineFormat, template.FooterText, Now = DateTime.UtcNow.ToString("O") }, tx);
         }
         else
         {
             await conn.ExecuteAsync(
                 "UPDATE receipt_templates SET name=@Name, is_active=@IsActive, header_text=@HeaderText,\r\n    line_format=@LineFormat, footer_text=@FooterText, updated_at=@Now WHERE id=@Id",
-                new { template.Id, template.Name, IsActive = template.IsActive ? 1 : 0, template.HeaderText, template.LineFormat, template.FooterText, Now = System.DateTime.UtcNow.ToString("O") }, tx);
+                new { template.Id, template.Name, IsActive = template.IsActive ? 1 : 0, template.HeaderText, template.LineFormat, template.FooterText, Now = DateTime.UtcNow.ToString("O") }, tx);
         }
         // Without this commit, disposing the transaction discards the flag reset and the write
         // together.

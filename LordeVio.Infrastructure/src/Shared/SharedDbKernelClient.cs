@@ -132,7 +132,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
         try { device = RequireDevice(cn); }
         catch (KernelApiException) { return (PosTerminalConfigDto?)null; }
 
-        var warehouse = cn.ExecuteScalar<string?>(
+        var warehouseName = cn.ExecuteScalar<string?>(
             "SELECT Name FROM Warehouses WHERE Id=@WarehouseId", new { device.WarehouseId });
         var partyTitle = device.DefaultPartyId is { } pid
             ? cn.ExecuteScalar<string?>("SELECT Title FROM Parties WHERE Id=@pid", new { pid })
@@ -143,7 +143,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
             device.PavoSerialNumber ?? "", device.PavoIpAddress ?? "",
             device.PavoUseHttp != 0, (int)device.PavoPort,
             device.WarehouseId.ToString(CultureInfo.InvariantCulture),
-            warehouse,
+            warehouseName,
             partyTitle is null ? null : device.DefaultPartyId!.Value.ToString(CultureInfo.InvariantCulture),
             partyTitle,
             device.Id.ToString(CultureInfo.InvariantCulture));
@@ -196,7 +196,7 @@ public sealed class SharedDbKernelClient : IKernelApiClient
             if (c is null || c.IsActive == 0) throw new KernelApiException(404, "CASHIER_NOT_FOUND", "Kasiyer bulunamadı veya pasif.");
             // The warehouse check is skipped when the cashier has no warehouse or the given id
             // does not parse.
-            if (c.WarehouseId is { } wh && long.TryParse(warehouseId, out var whw) && wh != whw)
+            if (c.WarehouseId is { } cashierWarehouseId && long.TryParse(warehouseId, out var requestedWarehouseId) && cashierWarehouseId != requestedWarehouseId)
                 throw new KernelApiException(403, "WAREHOUSE_FORBIDDEN", "Bu kasiyer bu depoda çalışmaya yetkili değil.");
             if (string.IsNullOrEmpty(c.PinHash) || string.IsNullOrEmpty(c.PinSalt))
                 throw new KernelApiException(400, "PIN_NOT_SET", "Bu kasiyer için BelvoRo'da PIN tanımlanmamış.");
@@ -803,8 +803,8 @@ public sealed class SharedDbKernelClient : IKernelApiClient
         }
 
         tx.Commit();
-        return System.Text.Json.JsonSerializer.Serialize(
-            new Dictionary<string, string?> { ["_id"] = docId.ToString(CultureInfo.InvariantCulture) }, (JsonSerializerOptions?)null);
+        return JsonSerializer.Serialize(
+            new Dictionary<string, string?> { ["_id"] = docId.ToString(CultureInfo.InvariantCulture) });
     }
 
     private static bool IsCredit(string? method) => string.Equals(method, "Credit", StringComparison.OrdinalIgnoreCase);
@@ -861,9 +861,9 @@ public sealed class SharedDbKernelClient : IKernelApiClient
 
     private static string ShiftIdJson(SqliteConnection cn, string id2)
     {
-        var newId = cn.ExecuteScalar<long>("SELECT Id FROM PosShifts WHERE Id2=@id2", new { id2 });
-        return System.Text.Json.JsonSerializer.Serialize(
-            new Dictionary<string, string?> { ["_id"] = newId.ToString(CultureInfo.InvariantCulture) }, (JsonSerializerOptions?)null);
+        var shiftId = cn.ExecuteScalar<long>("SELECT Id FROM PosShifts WHERE Id2=@id2", new { id2 });
+        return JsonSerializer.Serialize(
+            new Dictionary<string, string?> { ["_id"] = shiftId.ToString(CultureInfo.InvariantCulture) });
     }
 
     private sealed class SalePayload

@@ -65,7 +65,7 @@ public sealed class CatalogSyncService
             else
             {
                 // Terminal tanımı yoksa yerel bağlantıyı pasifleştir.
-                await _terminalConfigCache.MarkInactiveIfLinkedAsync(ct);
+                await _terminalConfigCache.MarkInactiveAsync(ct);
             }
         }
         catch { /* sessiz geç */ }

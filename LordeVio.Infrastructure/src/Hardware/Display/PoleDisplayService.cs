@@ -22,7 +22,7 @@ public sealed class PoleDisplayService : IDisposable
             : (rounded * 100m).ToString("0", CultureInfo.InvariantCulture);
     }
 
-    public bool Test(string? portName, int baudRate, decimal amount, bool sendDecimalPoint, out string error)
+    public bool TryShowAmount(string? portName, int baudRate, decimal amount, bool sendDecimalPoint, out string error)
     {
         error = "";
         if (string.IsNullOrWhiteSpace(portName))

@@ -10,8 +10,8 @@ namespace LordeVio.Infrastructure.Hardware.Fiscal;
 public sealed class PavoFiscalDeviceAdapter : IFiscalDevice
 {
     private readonly HttpClient _http;
-    private readonly PavoStateStore _state;
-    private readonly ISettingsStore _settings;
+    private readonly PavoStateStore _stateStore;
+    private readonly ISettingsStore _settingsStore;
     private readonly List<SaleItemModel> _pendingItems = [];
     private readonly List<FiscalPayment> _pendingPayments = [];
     private string _orderNo = "";
@@ -19,8 +19,8 @@ public sealed class PavoFiscalDeviceAdapter : IFiscalDevice
     public PavoFiscalDeviceAdapter(HttpClient httpClient, PavoStateStore stateStore, ISettingsStore settingsStore)
     {
         _http = httpClient;
-        _state = stateStore;
-        _settings = settingsStore;
+        _stateStore = stateStore;
+        _settingsStore = settingsStore;
     }
 
     public string DisplayName => "Pavo Pay";
@@ -230,10 +230,10 @@ public sealed class PavoFiscalDeviceAdapter : IFiscalDevice
     {
         // Every request, including pairing and the mediator lookup, consumes a new sequence value
         // from the state store.
-        var (fingerprint, seq) = await _state.NextAsync(ct);
+        var (fingerprint, seq) = await _stateStore.NextAsync(ct);
         return new TransactionHandle
         {
-            SerialNumber = _settings.Load().PavoSerialNumber,
+            SerialNumber = _settingsStore.Load().PavoSerialNumber,
             Fingerprint = fingerprint,
             TransactionSequence = seq,
             TransactionDate = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),

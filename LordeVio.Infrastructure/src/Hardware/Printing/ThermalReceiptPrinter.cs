@@ -27,7 +27,6 @@ public sealed class ThermalReceiptPrinter : IReceiptPrinter
                 var name = printerName;
                 if (string.IsNullOrWhiteSpace(name))
                 {
-                    using var server = new LocalPrintServer();
                     // With no printer name given, the drawer command goes to the default print
                     // queue.
                     using var queue = LocalPrintServer.GetDefaultPrintQueue();
@@ -104,20 +103,20 @@ public sealed class ThermalReceiptPrinter : IReceiptPrinter
             var safeCopies = Math.Max(1, copies);
             // True only when the printer reports it can make that many copies itself; MaxCopyCount
             // is null for a printer without copy support.
-            var llmInPrinter = false;
+            var printerMakesCopies = false;
             try
             {
                 if (dialog.PrintQueue.GetPrintCapabilities().MaxCopyCount >= safeCopies)
                 {
                     dialog.PrintTicket.CopyCount = safeCopies;
-                    llmInPrinter = true;
+                    printerMakesCopies = true;
                 }
             }
             catch { /* yazıcı CopyCount'u desteklemiyorsa */ }
 
             // Example: copies = 3 without CopyCount support prints the document three times;
             // copies of zero or less still print once.
-            var loopCount = llmInPrinter ? 1 : safeCopies;
+            var loopCount = printerMakesCopies ? 1 : safeCopies;
             for (var i = 0; i < loopCount; i++)
                 dialog.PrintDocument(fixedDocument.DocumentPaginator, "LordeVio Fiş");
 

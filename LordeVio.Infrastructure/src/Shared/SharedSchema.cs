@@ -92,7 +92,7 @@ namespace LordeVio.Infrastructure.Shared
             if (missing.Count > 0) throw new SharedDbException($"Bu veritabanı LanvelixKasa tarafından oluşturulmamış (eksik tablolar: {string.Join(", ", missing)}).\nÖnce LanvelixKasa programını bu veritabanıyla açın ya da lordevio.ini içindeki yolu düzeltin.");
 
             // POS'a özel tablolar.
-            Dapper.SqlMapper.Execute(cn, PosTables);
+            cn.Execute(PosTables);
 
             // Mevcut tablolara eklenen POS kolonları.
             AddColumn(cn, "Documents", "PosDeviceId", "INTEGER");
