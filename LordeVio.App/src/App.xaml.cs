@@ -209,7 +209,7 @@ public partial class App : Application
                 var scheme = settings.PavoPort == 4567 ? "https" : "http";
                 client.BaseAddress = new Uri($"{scheme}://{settings.PavoIpAddress}:{settings.PavoPort}/");
             }
-            client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
+            client.Timeout = Timeout.InfiniteTimeSpan;
             client.DefaultRequestHeaders.ExpectContinue = false;
         })
         .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler

@@ -26,7 +26,7 @@ public sealed class CustomerDisplayManager : IDisposable
         _mainWindow = mainWindow;
         Refresh();
 
-        SystemEvents.DisplaySettingsChanged += OnSystemDisplayStateChanged;
+        SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         SystemEvents.PowerModeChanged += OnPowerModeChanged;
 
         _watchdog = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
@@ -34,7 +34,7 @@ public sealed class CustomerDisplayManager : IDisposable
         _watchdog.Start();
     }
 
-    private void OnSystemDisplayStateChanged(object? sender, EventArgs e) => ScheduleRefresh();
+    private void OnDisplaySettingsChanged(object? sender, EventArgs e) => ScheduleRefresh();
 
     private void OnPowerModeChanged(object? sender, PowerModeChangedEventArgs e)
     {
@@ -111,7 +111,7 @@ public sealed class CustomerDisplayManager : IDisposable
 
     public void Dispose()
     {
-        SystemEvents.DisplaySettingsChanged -= OnSystemDisplayStateChanged;
+        SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         SystemEvents.PowerModeChanged -= OnPowerModeChanged;
         _watchdog?.Stop();
     }

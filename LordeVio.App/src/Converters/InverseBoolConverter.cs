@@ -8,12 +8,12 @@ public sealed class InverseBoolConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Anything that is not exactly true, including null or a non-bool, becomes true.
-        return value is true ? false : true;
+        return value is not true;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Mirrors Convert, so null converts back to true as well.
-        return value is true ? false : true;
+        return value is not true;
     }
 }

@@ -134,8 +134,8 @@ public sealed partial class CashierSelectViewModel : ViewModelBase, IDisposable
     {
         ErrorMessage = null;
         IsOffline = false;
-        var config = _settingsStore.Load();
-        var warehouseId = config.DefaultWarehouseId;
+        var settings = _settingsStore.Load();
+        var warehouseId = settings.DefaultWarehouseId;
 
         try
         {
@@ -252,8 +252,8 @@ public sealed partial class CashierSelectViewModel : ViewModelBase, IDisposable
     {
         if (_session.IsDeviceConnected)
             return;
-        var config = _settingsStore.Load();
-        var login = await _api.DeviceLoginAsync(config.DeviceKey);
+        var settings = _settingsStore.Load();
+        var login = await _api.DeviceLoginAsync(settings.DeviceKey);
         _session.SetDeviceSession(login.Token, login.DeviceName);
     }
 

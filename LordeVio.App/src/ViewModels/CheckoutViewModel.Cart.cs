@@ -65,7 +65,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => LiveWeight = weight);
     }
 
-    private async System.Threading.Tasks.Task SuspendCurrentCartAsync()
+    private async Task SuspendCurrentCartAsync()
     {
         // Missing cashier details are stored as empty strings.
         await _suspendedSaleStore.SuspendAsync(
@@ -73,7 +73,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             _session.CashierId ?? "",
             _session.CashierName ?? "",
             _cart,
-            System.Threading.CancellationToken.None);
+            CancellationToken.None);
 
         // The cart is cleared only after the suspend call completes; if it throws, the lines stay
         // in the cart.
@@ -86,7 +86,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task SuspendSaleAsync()
+    private async Task SuspendSaleAsync()
     {
         if (_cart.Lines.Count == 0) return;
         await SuspendCurrentCartAsync();
@@ -106,19 +106,19 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task OpenSuspendedSalesAsync()
+    private async Task OpenSuspendedSalesAsync()
     {
         SuspendedSales.Clear();
-        var all = await _suspendedSaleStore.GetAllAsync(_session.DeviceId, System.Threading.CancellationToken.None);
+        var all = await _suspendedSaleStore.GetAllAsync(_session.DeviceId, CancellationToken.None);
         foreach (var s in all) SuspendedSales.Add(s);
         OnPropertyChanged(nameof(IsSuspendedListLarge));
         IsSuspendedListOpen = true;
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task ClearAllSuspendedSalesAsync()
+    private async Task ClearAllSuspendedSalesAsync()
     {
-        await _suspendedSaleStore.DeleteAllAsync(_session.DeviceId, System.Threading.CancellationToken.None);
+        await _suspendedSaleStore.DeleteAllAsync(_session.DeviceId, CancellationToken.None);
         SuspendedSales.Clear();
         OnPropertyChanged(nameof(IsSuspendedListLarge));
     }
@@ -127,7 +127,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     private void CloseSuspendedSales() => IsSuspendedListOpen = false;
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task RecallSuspendedSaleAsync(SuspendedSale sale)
+    private async Task RecallSuspendedSaleAsync(SuspendedSale sale)
     {
         // Recalling into a non-empty cart would mix two sales, so it is refused.
         if (_cart.Lines.Count > 0)
@@ -140,7 +140,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         {
             // The stored sale is deleted before the lines are restored; if the delete fails, the
             // cart stays empty and the sale stays suspended.
-            await _suspendedSaleStore.DeleteAsync(sale.Id, System.Threading.CancellationToken.None);
+            await _suspendedSaleStore.DeleteAsync(sale.Id, CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -165,7 +165,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task LockAsync()
+    private async Task LockAsync()
     {
         // An empty cart has no draft to keep; otherwise the pending timed save is stopped and the
         // draft is written at once before the cashier is cleared.
@@ -176,7 +176,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
                 _session.DeviceId,
                 _cart,
                 CartDiscountRate,
-                System.Threading.CancellationToken.None);
+                CancellationToken.None);
         }
 
         _session.ClearCashier();
@@ -184,7 +184,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task SearchAsync()
+    private async Task SearchAsync()
     {
         string text = SearchText.Trim();
 
@@ -221,7 +221,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         // Each call takes a fresh token, so only the newest message clears itself after the 3 s
         // delay; an older pending delay sees a changed token and leaves a later message on screen.
         int token = ++_transientErrorToken;
-        await System.Threading.Tasks.Task.Delay(3000);
+        await Task.Delay(3000);
 
         if (_transientErrorToken == token)
         {
@@ -250,7 +250,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     private void ToggleProductSearchKeyboard() => IsProductSearchKeyboardOpen = !IsProductSearchKeyboardOpen;
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task SearchProductsAsync()
+    private async Task SearchProductsAsync()
     {
         string query = ProductSearchText.Trim();
         SearchResults.Clear();
@@ -284,7 +284,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             settings.RequirePriceForUnpricedProducts);
     }
 
-    private System.Threading.Tasks.Task<bool> TryAddProductAsync(Product product, decimal quantity)
+    private Task<bool> TryAddProductAsync(Product product, decimal quantity)
     {
         // Weighed products always get a new line, so an existing line only counts as a merge
         // target for non-weighed products.
@@ -294,7 +294,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         {
             // Merging into an existing line never needs a fresh price prompt.
             AddLine(product, quantity);
-            return System.Threading.Tasks.Task.FromResult(true);
+            return Task.FromResult(true);
         }
 
         // Only a zero default price goes through the sale policy; any other price, including a
@@ -302,7 +302,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         if (product.DefaultPrice != 0m)
         {
             AddLine(product, quantity);
-            return System.Threading.Tasks.Task.FromResult(true);
+            return Task.FromResult(true);
         }
 
         SalePolicyDto policy = GetCachedSalePolicy();
@@ -314,7 +314,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             if (!policy.RequirePriceForUnpricedProducts)
             {
                 ShowTransientError("Sıfır fiyatlı ürün satışına izin verilmiyor.");
-                return System.Threading.Tasks.Task.FromResult(false);
+                return Task.FromResult(false);
             }
 
             // Mandatory flow: cashier must input a price; cancel leaves the product out of the cart
@@ -324,7 +324,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             ZeroPriceEntryText = "";
             // Returns true because the product is now waiting in the price popup, not because a
             // line was added.
-            return System.Threading.Tasks.Task.FromResult(true);
+            return Task.FromResult(true);
         }
 
         // Voluntary flow
@@ -334,14 +334,14 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         if (blockedByRole)
         {
             ShowTransientError("Sıfır fiyatlı ürün için yönetici onayı gerekli — yönetici/süpervizör rolündeki bir kasiyerle devam edin.");
-            return System.Threading.Tasks.Task.FromResult(false);
+            return Task.FromResult(false);
         }
 
         IsZeroPriceEntryMandatory = false;
         PendingZeroPriceProduct = product;
         PendingZeroPriceQuantity = quantity;
         ZeroPriceEntryText = "";
-        return System.Threading.Tasks.Task.FromResult(true);
+        return Task.FromResult(true);
     }
 
     [RelayCommand]
@@ -418,7 +418,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task SelectProductAsync(Product product)
+    private async Task SelectProductAsync(Product product)
     {
         ErrorMessage = null;
         SearchResults.Clear();
@@ -468,7 +468,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task ReadScaleWeightAsync()
+    private async Task ReadScaleWeightAsync()
     {
         // Ignores repeated presses while a simulated reading is still running, so two loops never
         // write LiveWeight at the same time.
@@ -500,7 +500,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     // rapid fluctuating emissions before it stabilises) so the cashier UX can be exercised without
     // hardware. Finishes by copying the final emitted value to the program's weight variable (the
     // multiplier input).
-    private async System.Threading.Tasks.Task SimulateScaleReadingAsync()
+    private async Task SimulateScaleReadingAsync()
     {
         IsScaleSimulating = true;
 
@@ -515,12 +515,12 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             {
                 // The first 8 readings jump anywhere from 0 to 8 kg; the last 4 fall within
                 // ±0.15·(12−i) kg of the target, so the spread narrows from ±0.6 to ±0.15.
-                decimal jitter = i < 8
+                decimal reading = i < 8
                     ? (decimal)random.NextDouble() * 8m          // settling: anywhere within 0–8 kg
                     : target + ((decimal)(random.NextDouble() - 0.5) * 0.3m) * (12 - i); // final: converging on target
 
-                LiveWeight = Math.Round(Math.Max(0m, jitter), 3);
-                await System.Threading.Tasks.Task.Delay(90);
+                LiveWeight = Math.Round(Math.Max(0m, reading), 3);
+                await Task.Delay(90);
             }
 
             // The final value is set to the exact target, so the quantity copied matches the
@@ -561,7 +561,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     [RelayCommand(CanExecute = nameof(CanClearQuantity))]
     private void ClearQuantity() => QuantityMultiplierText = "";
 
-    private async System.Threading.Tasks.Task LoadQuickScreenLayoutAsync()
+    private async Task LoadQuickScreenLayoutAsync()
     {
         string warehouseId = _settingsStore.Load().DefaultWarehouseId;
 
@@ -611,7 +611,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private System.Threading.Tasks.Task RefreshQuickScreenAsync() => LoadQuickScreenLayoutAsync();
+    private Task RefreshQuickScreenAsync() => LoadQuickScreenLayoutAsync();
 
     private IReadOnlyList<QuickScreenButtonUi> WrapButtons(IReadOnlyList<QuickScreenButtonDto> buttons) =>
         buttons.Select(b => new QuickScreenButtonUi(
@@ -634,7 +634,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task SelectQuickScreenProductAsync(QuickScreenButtonUi button)
+    private async Task SelectQuickScreenProductAsync(QuickScreenButtonUi button)
     {
         Product? product = await _catalogStore.FindByIdAsync(button.ProductId);
 
@@ -648,7 +648,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task ConfirmWeighedAddAsync()
+    private async Task ConfirmWeighedAddAsync()
     {
         if (PendingWeighedProduct is null)
         {
@@ -670,7 +670,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task ConfirmWeighedAddManualAsync(decimal manualQuantity)
+    private async Task ConfirmWeighedAddManualAsync(decimal manualQuantity)
     {
         if (PendingWeighedProduct is null || manualQuantity <= 0m)
         {
@@ -847,7 +847,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
 
         // An empty entry is only reported while something is still owed; pressing add on a settled
         // sale stays silent.
-        if (TryAddCurrentPayment() == false && RemainingDue > 0m)
+        if (!TryAddCurrentPayment() && RemainingDue > 0m)
         {
             ErrorMessage = "Eklenecek bir tutar girin.";
         }
@@ -947,7 +947,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private void SelectCreditMethod()
     {
-        if (CanSellOnCredit == false)
+        if (!CanSellOnCredit)
         {
             return;
         }

@@ -196,7 +196,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             // 2025 and 42 give "TMP2025000000042".
             var receiptNo = $"{receiptPrefix}{receiptYear}{sequence:000000000}";
 
-            var payload = System.Text.Json.JsonSerializer.Serialize(new
+            var payload = JsonSerializer.Serialize(new
             {
                 invoice_id = invoiceId,
                 document_type = "outbound",

@@ -461,7 +461,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         _partnerPickerPurpose = purpose;
         PartnerSearchText = "";
         PartnerSearchResults.Clear();
-        PartnerSearchStatusText = $"Aramak için en az {3} karakter yazın.";
+        PartnerSearchStatusText = "Aramak için en az 3 karakter yazın.";
         IsPartnerPickerOpen = true;
         IsPartnerSearchKeyboardOpen = false;
     }
@@ -485,7 +485,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         if (query.Length < 3)
         {
             PartnerSearchResults.Clear();
-            PartnerSearchStatusText = $"Aramak için en az {3} karakter yazın.";
+            PartnerSearchStatusText = "Aramak için en az 3 karakter yazın.";
             return;
         }
 
@@ -590,8 +590,8 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
         // starts empty.
         if (draft is null || _cart.Lines.Count > 0) return;
 
-        foreach (var eligibleLine in draft.Lines)
-            _cart.Lines.Add(eligibleLine);
+        foreach (var draftLine in draft.Lines)
+            _cart.Lines.Add(draftLine);
 
         foreach (var line in _cart.Lines)
         {

@@ -1,6 +1,7 @@
 using LordeVio.App.Navigation;
 using LordeVio.App.Theming;
 using LordeVio.Core.Abstractions;
+using LordeVio.Core.Printing;
 using LordeVio.Infrastructure.Data;
 using LordeVio.Infrastructure.Hardware.Display;
 using LordeVio.Infrastructure.Sync;
@@ -107,9 +108,9 @@ public sealed partial class SettingsViewModel : ViewModelBase
     /// IsDigitDisplay, IsMonitorDisplay and IsDigitDisplaySelected are derived from this value, so
     /// each change must raise notifications for them.
     /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(IsDigitDisplay))]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(IsMonitorDisplay))]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(IsDigitDisplaySelected))]
+    [NotifyPropertyChangedFor(nameof(IsDigitDisplay))]
+    [NotifyPropertyChangedFor(nameof(IsMonitorDisplay))]
+    [NotifyPropertyChangedFor(nameof(IsDigitDisplaySelected))]
     [ObservableProperty] private CustomerDisplayType _customerDisplayType;
 
     public bool IsDigitDisplaySelected
@@ -183,7 +184,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         }
     }
 
-    [ObservableProperty] private string _cashDrawerCommandHex = "1B 70 00 19 FA";
+    [ObservableProperty] private string _cashDrawerCommandHex = CashDrawerCommand.Default;
     [ObservableProperty] private string _cashDrawerTestResult = "";
 
     public void Load()
@@ -209,7 +210,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         SelectedPrinterName = settings.ReceiptPrinterName;
         // A blank stored command falls back to the default drawer bytes.
         CashDrawerCommandHex = string.IsNullOrWhiteSpace(settings.CashDrawerCommandHex)
-            ? "1B 70 00 19 FA"
+            ? CashDrawerCommand.Default
             : settings.CashDrawerCommandHex;
         CashDrawerTestResult = "";
         CustomerDisplayType = settings.CustomerDisplayType;
@@ -394,7 +395,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private async Task TestCashDrawerAsync()
     {
-        if (!LordeVio.Core.Printing.CashDrawerCommand.TryParse(CashDrawerCommandHex, out var bytes))
+        if (!CashDrawerCommand.TryParse(CashDrawerCommandHex, out var bytes))
         {
             CashDrawerTestResult = "Geçersiz kod — hex baytları boşlukla ayırın (ör. 1B 70 00 19 FA).";
             return;
@@ -408,7 +409,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void ResetCashDrawerCommand() => CashDrawerCommandHex = "1B 70 00 19 FA";
+    private void ResetCashDrawerCommand() => CashDrawerCommandHex = CashDrawerCommand.Default;
 
     [RelayCommand]
     private void ClearAdFolder() => AdSlideshowFolderPath = "";
@@ -473,9 +474,9 @@ public sealed partial class SettingsViewModel : ViewModelBase
         settings.ReceiptPrinterName = SelectedPrinterName;
         // A command that does not parse is saved as the default sequence, so the stored value is
         // always parseable. Valid input is saved trimmed.
-        settings.CashDrawerCommandHex = LordeVio.Core.Printing.CashDrawerCommand.TryParse(CashDrawerCommandHex, out _)
+        settings.CashDrawerCommandHex = CashDrawerCommand.TryParse(CashDrawerCommandHex, out _)
             ? CashDrawerCommandHex.Trim()
-            : "1B 70 00 19 FA";
+            : CashDrawerCommand.Default;
         settings.CustomerDisplayType = CustomerDisplayType;
         settings.PoleDisplayPortName = PoleDisplayPortName;
         settings.PoleDisplayBaudRate = PoleDisplayBaudRate;

@@ -109,13 +109,13 @@ public sealed partial class ShiftCloseViewModel : ViewModelBase
             });
             // Without a stored OpenShiftId2 the route and idempotency key fall back to "unknown-"
             // plus the local id, e.g. "unknown-42".
-            var shiftContext = session.OpenShiftId2 ?? $"unknown-{shiftId}";
+            var shiftId2 = session.OpenShiftId2 ?? $"unknown-{shiftId}";
             await syncQueue.EnqueueAsync(
                 "PosShiftClose",
                 "PUT",
-                $"/api/pos-shifts/by-id2/{shiftContext}/close",
+                $"/api/pos-shifts/by-id2/{shiftId2}/close",
                 closePayload,
-                $"close-{shiftContext}",
+                $"close-{shiftId2}",
                 CancellationToken.None);
 
             // oturumu temizle; CashierSelect'e dön

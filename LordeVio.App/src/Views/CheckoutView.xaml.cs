@@ -236,7 +236,7 @@ public partial class CheckoutView : UserControl
     /// <summary>
     /// Cancel sale requires an explicit confirmation because it voids the full cart.
     /// </summary>
-    private void CancelSaleButton_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void CancelSaleButton_Click(object sender, RoutedEventArgs e)
     {
         if (DataContext is not CheckoutViewModel vm) { return; }
         // CanExecute is checked before asking, so no confirmation appears when cancelling cannot
@@ -255,7 +255,7 @@ public partial class CheckoutView : UserControl
         }
     }
 
-    private void ClearAllSuspendedSalesButton_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void ClearAllSuspendedSalesButton_Click(object sender, RoutedEventArgs e)
     {
         if (DataContext is not CheckoutViewModel vm) { return; }
         if (!vm.ClearAllSuspendedSalesCommand.CanExecute(null)) { return; }
