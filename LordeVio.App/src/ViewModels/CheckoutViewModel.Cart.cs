@@ -153,10 +153,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
             _cart.Lines.Add(line);
             // Lines are reused as stored, keeping their own prices and discount rates;
             // CartDiscountRate is not restored.
-            var vm = new CartLineViewModel(line) { Quantity = line.Quantity };
-            vm.RemoveRequested += (_, _) => RemoveLine(vm);
-            vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CartLineViewModel.Quantity)) RecalculateTotals(); };
-            CartLines.Add(vm);
+            CartLines.Add(CreateLineViewModel(line, line.Quantity));
         }
 
         LastAddedLine = CartLines.Count > 0 ? CartLines[^1] : null;
@@ -717,15 +714,22 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
 
             _cart.Lines.Add(line);
 
-            var vm = new CartLineViewModel(line) { Quantity = quantity };
-            vm.RemoveRequested += (_, _) => RemoveLine(vm);
-            vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CartLineViewModel.Quantity)) RecalculateTotals(); };
+            var vm = CreateLineViewModel(line, quantity);
             CartLines.Add(vm);
 
             LastAddedLine = vm;
         }
 
         RecalculateTotals();
+    }
+
+    // Every line view model removes itself on request and keeps the totals in step with its quantity.
+    private CartLineViewModel CreateLineViewModel(CartLine line, decimal quantity)
+    {
+        var vm = new CartLineViewModel(line) { Quantity = quantity };
+        vm.RemoveRequested += (_, _) => RemoveLine(vm);
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CartLineViewModel.Quantity)) RecalculateTotals(); };
+        return vm;
     }
 
     private void RemoveLine(CartLineViewModel vm)

@@ -595,10 +595,7 @@ public sealed partial class CheckoutViewModel : ViewModelBase, IDisposable
 
         foreach (var line in _cart.Lines)
         {
-            var vm = new CartLineViewModel(line) { Quantity = line.Quantity };
-            vm.RemoveRequested += (_, _) => RemoveLine(vm);
-            vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CartLineViewModel.Quantity)) RecalculateTotals(); };
-            CartLines.Add(vm);
+            CartLines.Add(CreateLineViewModel(line, line.Quantity));
         }
 
         LastAddedLine = CartLines.Count > 0 ? CartLines[^1] : null;
